@@ -31,6 +31,12 @@ namespace SOLNOTEC.Devices
 		public const int cPort = 7000;
 
 		/// <summary>
+		/// The client id the app's envelopes carry (cid, as pack writes it); a reply names it in
+		/// its envelope's tcid.
+		/// </summary>
+		public const string mac = "app";
+
+		/// <summary>
 		/// A fixed 12-byte nonce and additional authenticated data shared by every V2 message;
 		/// encrypt and decrypt must use the same pair, or GCM authentication fails.
 		/// </summary>
@@ -213,6 +219,17 @@ namespace SOLNOTEC.Devices
 			} catch {
 				return null;
 			}
+		}
+
+		/// <summary>
+		/// Opens a reply datagram: the inner document as unpack gives it, carrying the envelope's
+		/// tcid; null where it does not open.
+		/// </summary>
+		public static JObject read(string text, string key, GreeCipher cipher)
+		{
+			JObject inner = unpack(text, key, cipher);
+			if (inner != null) inner["tcid"] = JObject.Parse(text)["tcid"];
+			return inner;
 		}
 
 		/// <summary>

@@ -804,10 +804,10 @@ namespace SOLNOTEC.Devices
         void applyLight(DeviceEntry entry, GreeUnit unit)
         {
             onConsole?.Invoke("$$> setLight " + unit.ID);
-            // Applied only when displayLight is set, the unit reports the TemUnit key and its
+            // Applied only when displayLight is set, the unit reports the TemUn key and its
             // current light differs, so a unit that already matches is left alone and nothing is
             // sent on every poll.
-            if (displayLight is bool light && unit.HasKey("TemUnit") && unit.displayLight != light)
+            if (displayLight is bool light && unit.HasKey("TemUn") && unit.displayLight != light)
             {
                 unit.setDisplayLight(light);
             }

@@ -190,8 +190,8 @@ namespace SOLNOTEC.License
 		private void startLogger()
 		{
 			Logger.Start();
-			// An existing displayMessage handler is kept; console lines get the module name and "
-			// v" in front.
+			// An existing displayMessage handler is kept; console lines get the module name and
+			// version in front.
 			if (Logger.displayMessage == null) Logger.displayMessage = display;
 		}
 
@@ -211,7 +211,7 @@ namespace SOLNOTEC.License
 
 		private void display(string message)
 		{
-			CrestronConsole.PrintLine(mModule + " v" + message);
+			CrestronConsole.PrintLine(mModule + " v" + driverVersion + ": " + message);
 		}
 	}
 

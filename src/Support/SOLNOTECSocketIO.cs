@@ -126,7 +126,7 @@ namespace SOLNOTEC.Support
             {
                 var uri = (url ?? string.Empty).Replace("https://", "wss://").Replace("http://", "ws://").TrimEnd('/');
                 if (!uri.Contains("/socket.io")) uri += "/socket.io";
-                uri += string.Format("{0}EIO={1}&transport=websocket", uri.Contains("?") ? "&" : "?", engineIO == 3 ? 3 : 4);
+                uri += string.Format("{0}EIO={1}&transport=websocket", uri.Contains("?") ? "&" : "/?", engineIO == 3 ? 3 : 4);
 
                 this.authToken = token ?? string.Empty;
                 this.ready = false;
@@ -279,8 +279,8 @@ namespace SOLNOTEC.Support
                     }
                 }
                 // Example: nsp "events", name "set", ack id 0 and argument 5 give the text
-                // 2/events,0["set",5]; on "/" with no ack the text is 2["set",5].
-                ws.Send("2" + NamespacePrefix(nsp) + (ackId >= 0 ? ackId.ToString() : string.Empty) + payload.ToString(Formatting.None));
+                // 42/events,0["set",5]; on "/" with no ack the text is 42["set",5].
+                ws.Send("42" + NamespacePrefix(nsp) + (ackId >= 0 ? ackId.ToString() : string.Empty) + payload.ToString(Formatting.None));
                 return true;
             }
             catch (Exception e)
@@ -305,8 +305,8 @@ namespace SOLNOTEC.Support
             // connected once ready is set. A send failure is only reported through onException, so
             // true means the frame was attempted.
             if (ws == null || string.IsNullOrEmpty(nsp) || nsp == "/") return false;
-            // Example: "events" sends "0/events,".
-            this.Send(ws, "0" + NamespacePrefix(nsp));
+            // Example: "events" sends "40/events,".
+            this.Send(ws, "40" + NamespacePrefix(nsp));
             return true;
         }
 
@@ -409,7 +409,7 @@ namespace SOLNOTEC.Support
         /// </summary>
         private void OnSocketOpened(WebSocketClient ws)
         {
-            onConsole?.Invoke("SOLNOTECSocketIO.teardown: disconnecting");
+            onConsole?.Invoke("SOLNOTECSocketIO.opened");
             lock (this.sync)
             {
                 if (!object.ReferenceEquals(ws, this.socket)) return;
@@ -533,10 +533,10 @@ namespace SOLNOTEC.Support
                         }
                         else
                         {
-                            // Protocol 4 replies with '0' plus {"token":...} when a token was
-                            // given, otherwise with a bare '0'.
+                            // Protocol 4 replies with '40' plus {"token":...} when a token was
+                            // given, otherwise with a bare '40'.
                             var loc_auth = this.authToken.Length > 0 ? new JObject { ["token"] = this.authToken }.ToString(Formatting.None) : string.Empty;
-                            this.Send(ws, "0" + loc_auth);
+                            this.Send(ws, "40" + loc_auth);
                         }
                         this.ResetPingTimeout(ws);
                         break;
