@@ -145,7 +145,7 @@ namespace SOLNOTEC.Support
             List<IPEndPoint> targets = new List<IPEndPoint>();
             foreach (UnicastIPAddressInformation a in localAddresses(false, onConsole, onException))
             {
-                if (IPAddress.IsLoopback(a.Address) || a.IPv4Mask == null)
+                if (IPAddress.IsLoopback(a.Address))
                     continue;
                 byte[] address = a.Address.GetAddressBytes();
                 byte[] mask = a.IPv4Mask.GetAddressBytes();

@@ -1,7 +1,8 @@
 /*
  * Jobs 4 and 5: an mDNS browse against the mDNS device stand-in and an SSDP search against the SSDP one,
- * then the rules of the mDNS reader on hand-made datagrams sent to the group while a browse runs, and
- * the address list of a search. Run inside the private namespace (tests/run), where only loopback exists.
+ * then the rules of the mDNS reader on hand-made datagrams (answered to the asker, or sent to the group)
+ * while a browse runs, and the address list of a search. Run inside the private namespace (tests/run),
+ * where only loopback exists.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -79,7 +80,7 @@ namespace SOLNOTEC.Tests
                 Record(Pointer(40), 33, new byte[] { 0, 0, 0, 0, 0x1F, 0x90 }.Concat(Label("box")).Concat(Pointer(23))),
                 Record(Pointer(67), 1, new byte[] { 127, 0, 0, 7 }));
 
-            SOLNOTECMdnsService found = Assert.Single(BrowseWhileSending(packet));
+            SOLNOTECMdnsService found = Assert.Single(BrowseAnsweringAsker(packet));
 
             Assert.Equal(("Packed", "box.local", "127.0.0.7", 8080), (found.Name, found.Host, found.Address, found.Port));
         }
@@ -109,6 +110,38 @@ namespace SOLNOTEC.Tests
                         udp.Send(d, d.Length, "224.0.0.251", 5353);
             }
             return browse.Result;
+        }
+
+        /// <summary>
+        /// Browses _test._tcp for a second and answers each question that asks for a unicast reply straight
+        /// to its asker, so the answer reaches the browser only through the listener that asked.
+        /// </summary>
+        static List<SOLNOTECMdnsService> BrowseAnsweringAsker(byte[] answer)
+        {
+            using (Socket group = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { ReceiveTimeout = 100 })
+            {
+                group.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                group.Bind(new IPEndPoint(IPAddress.Any, 5353));
+                group.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(IPAddress.Parse("224.0.0.251"), IPAddress.Loopback));
+                Task<List<SOLNOTECMdnsService>> browse = Task.Run(() => new MdnsBrowser().Browse("_test._tcp", 1));
+                byte[] question = new byte[512];
+                while (!browse.IsCompleted)
+                {
+                    EndPoint asker = new IPEndPoint(IPAddress.Any, 0);
+                    try
+                    {
+                        int n = group.ReceiveFrom(question, ref asker);
+                        // A query whose (only) question's class has the unicast-response bit.
+                        if ((question[2] & 0x80) == 0 && (question[n - 2] & 0x80) != 0)
+                            group.SendTo(answer, asker);
+                    }
+                    catch (SocketException)
+                    {
+                        // nothing within 100 ms
+                    }
+                }
+                return browse.Result;
+            }
         }
 
         static byte[] Packet(byte flags, params byte[][] answers) =>

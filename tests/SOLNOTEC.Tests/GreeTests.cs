@@ -108,14 +108,16 @@ namespace SOLNOTEC.Tests
             using (GreeDevice device = new GreeDevice(0, new[] { cAlone, cGateway }))
             {
                 device.Start();
-                // displayLight false is pushed to each unit as it is added.
+                // displayLight false is pushed to each unit as it is added: each is reported after its
+                // first read and after the light command's echo.
                 using (SOLNOTECGree gree = link(device, "127.0.0.1", false, log, g => g.displayLight = false))
                 {
-                    until(() => device.get("b00001", "Lig") == 0 && device.get("c8f7420a0001", "Lig") == 0);
+                    until(() => count(log, "update b00001 True") == 2 && count(log, "update c8f7420a0001 True") == 2);
+                    Assert.Equal(0, device.get("b00001", "Lig"));
+                    Assert.Equal(0, device.get("c8f7420a0001", "Lig"));
                     GreeUnit unit = gree.units.Single(u => u.ID == "b00001");
                     GreeUnit alone = gree.units.Single(u => u.ID == "c8f7420a0001");
                     Assert.Equal(75, unit.cool.value);
-                    int unitUpdates = count(log, "update b00001 True"), aloneUpdates = count(log, "update c8f7420a0001 True");
 
                     unit.sendModeCommand("Heat");
                     unit.setCoolTemp(72);
@@ -126,7 +128,7 @@ namespace SOLNOTEC.Tests
                     alone.sendModeCommand("Dry");
                     alone.setPower(false);
                     // Each command's echo is applied and reported.
-                    until(() => count(log, "update b00001 True") == unitUpdates + 5 && count(log, "update c8f7420a0001 True") == aloneUpdates + 3);
+                    until(() => count(log, "update b00001 True") == 7 && count(log, "update c8f7420a0001 True") == 5);
 
                     // 72 °F travels as 22 °C plus the TemRec flag; 90 °F is clamped to 86 = 30 °C.
                     Assert.Equal(new[] { 1, 4, 22, 1, 1, 5, 6, 1, 1 },
