@@ -16,40 +16,30 @@ namespace SOLNOTEC.Support
         /// </summary>
         public Action<string> displayMessage;
 
-        private readonly object mLock = new object();
-        private StreamWriter mWriter;
+        // One lock for the file that every driver's logger shares; each line is appended on its own.
+        private static readonly object mLock = new object();
+        private volatile bool mStarted;
 
         /// <summary>
-        /// Opens the log file for appending; does nothing while it is open.
+        /// Makes sure the log folder exists and starts appending entries.
         /// </summary>
         public void Start()
         {
-            lock (mLock)
-            {
-                if (mWriter != null)
-                    return;
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                mWriter = new StreamWriter(path, true) { AutoFlush = true };
-            }
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            mStarted = true;
         }
 
         public void Stop()
         {
-            lock (mLock)
-            {
-                mWriter?.Dispose();
-                mWriter = null;
-            }
+            mStarted = false;
         }
 
         public void Log(string message)
         {
+            if (!mStarted)
+                return;
             lock (mLock)
-            {
-                if (mWriter == null)
-                    return;
-                mWriter.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + message);
-            }
+                File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + message + Environment.NewLine);
             displayMessage?.Invoke(message);
         }
     }

@@ -51,14 +51,27 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void OnFromStartLogsToTheFile()
+        public void OnFromStartLogsToTheFileWithAnotherDriverLogging()
         {
             var sw = new SOLNOTECDebugSwitch(assembly, "Test", true);
+            var other = new SOLNOTECDebugSwitch(assembly, "Other", true);
             Assert.True(sw.isOn);
             sw.Start();
-            sw.Log("at start line");
+            other.Start();
+            for (int i = 0; i < 3; i++)
+            {
+                sw.Log("at start line " + i);
+                other.Log("other line " + i);
+            }
             sw.Dispose();
-            Assert.Contains("at start line", File.ReadAllText(log));
+            other.Dispose();
+            string[] lines = File.ReadAllLines(log);
+            Assert.Equal(6, lines.Length);
+            for (int i = 0; i < 3; i++)
+            {
+                Assert.EndsWith("at start line " + i, lines[2 * i]);
+                Assert.EndsWith("other line " + i, lines[2 * i + 1]);
+            }
         }
 
         [Theory]
