@@ -43,6 +43,8 @@ namespace SOLNOTEC.Support
             IPAddress[] addresses;
             try
             {
+                if (string.IsNullOrWhiteSpace(host))
+                    throw new ArgumentException("No host given");
                 addresses = Dns.GetHostAddresses(host);
             }
             catch (Exception e)

@@ -1,9 +1,9 @@
 /*
  * Outgoing WebSocket client over System.Net.WebSockets.ClientWebSocket, implementing IWebSocketClient.
  * On top of it, the form SOLNOTECSocketIO uses: Link keeps the address, SetRequestHeader adds
- * headers, Open connects on a background thread (onOpened, or onError with the reason) and then
- * hands every whole text message to onMessageReceived until the link closes (onClosed). Send
- * writes one text message; Dispose closes and raises nothing further.
+ * headers, Open connects on a background thread (onOpened, or onError with the reason, a malformed
+ * address included) and then hands every whole text message to onMessageReceived until the link
+ * closes (onClosed). Send writes one text message; Dispose closes and raises nothing further.
  */
 using System;
 using System.Collections.Generic;
@@ -32,12 +32,12 @@ namespace SOLNOTEC.Support
         private readonly CancellationTokenSource cancel = new CancellationTokenSource();
         private readonly object sendLock = new object();
         private ClientWebSocket socket;
-        private Uri address;
+        private string address;
         private volatile bool disposed;
 
         public void Link(string url)
         {
-            this.address = new Uri(url);
+            this.address = url;
         }
 
         public void SetRequestHeader(string name, string value)
@@ -64,7 +64,7 @@ namespace SOLNOTEC.Support
         {
             try
             {
-                this.Connect(this.address, this.headers, null, OPEN_TIMEOUT, this.cancel.Token);
+                this.Connect(new Uri(this.address), this.headers, null, OPEN_TIMEOUT, this.cancel.Token);
             }
             catch (Exception e)
             {

@@ -130,13 +130,15 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void ConnectWhereNothingListensReturnsFalse()
+        public void ConnectWhereNothingListensOrToABlankHostReturnsFalse()
         {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            TcpListener l = new TcpListener(IPAddress.Any, 0);
             l.Start();
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
             using SOLNOTECModbus m = new SOLNOTECModbus { connectTimeout = 2 };
+            Assert.False(m.Connect("", port));
+            Assert.Equal($"Unable to connect to :{port}", m.lastError);
+            l.Stop();
 
             Assert.False(m.Connect("127.0.0.1", port));
             Assert.False(m.isConnected);

@@ -106,6 +106,13 @@ namespace SOLNOTEC.Tests
             nothingMore();
             Assert.False(io.isReady);
             Assert.False(io.Emit("echo", 1));
+
+            using var malformed = new SOLNOTECSocketIO { engineIO = eio };
+            malformed.onClosed = why => seen.Add("closed " + why);
+            malformed.Link("http://[::1");
+            malformed.Open();
+            Assert.StartsWith("closed refused Invalid URI", next());
+            nothingMore();
         }
 
         [Fact]
