@@ -19,6 +19,7 @@ using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SOLNOTEC.Support;
 
 namespace SOLNOTEC.Stubs.Devices
 {
@@ -28,8 +29,8 @@ namespace SOLNOTEC.Stubs.Devices
         const string cKeyV2 = "{yxAHAY_Lm6pbC/<";
         static readonly byte[] cIv = { 0x54, 0x40, 0x78, 0x44, 0x49, 0x67, 0x5A, 0x51, 0x6C, 0x5E, 0x63, 0x13 };
         static readonly byte[] cAad = Encoding.ASCII.GetBytes("qualcomm-test");
-        // The sub-unit list request's type, as the library's string table (stand-in) gives it.
-        const string cSubList = "oe-1623150887";
+        // The sub-unit list request's type: the string-table entry GreeProtocol.subDev writes.
+        static readonly string cSubList = StringTable.oe(-1623150887);
         const string cAppId = "app";
         const int cPage = 2;
 

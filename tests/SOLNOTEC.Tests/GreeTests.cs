@@ -102,7 +102,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void Job3_CommandsReachTheUnitInFahrenheitAndTheEchoIsApplied()
+        public void Job3_CommandsReachTheUnitInFahrenheitOrCelsiusAndTheEchoIsApplied()
         {
             List<string> log = new List<string>();
             using (GreeDevice device = new GreeDevice(0, new[] { cAlone, cGateway }))
@@ -153,6 +153,17 @@ namespace SOLNOTEC.Tests
                     alone.setDisplayLight(true);
                     until(() => device.get("c8f7420a0001", "Lig") == 1);
                     Assert.True(alone.displayLight);
+                }
+
+                // Linked in Celsius, a setpoint travels as is, clamped to 16-30 °C.
+                using (SOLNOTECGree gree = link(device, "127.0.0.1", true, log))
+                {
+                    GreeUnit unit = gree.units.Single(u => u.ID == "b00002");
+                    unit.setCoolTemp(12);
+                    until(() => device.get("b00002", "SetTem") == 16);
+                    unit.setCoolTemp(22);
+                    until(() => device.get("b00002", "SetTem") == 22);
+                    Assert.Equal(0, device.get("b00002", "TemUn"));
                 }
             }
         }
@@ -245,15 +256,24 @@ namespace SOLNOTEC.Tests
                 using (SOLNOTECGree gree = link(a, string.Format("127.0.0.1:{0},127.0.0.1:{1}", a.port, b.port), true, log, g => g.pollingSeconds = 1))
                 {
                     GreeUnit unit = gree.units.Single();
-                    gree.onAdd = d => availableAtRescan = unit.isAvailable;
+                    // At each poll's query after the rescan, whether the unit was still available.
+                    List<bool> availableAtQuery = new List<bool>();
+                    gree.onAdd = d =>
+                    {
+                        availableAtRescan = unit.isAvailable;
+                        gree.onConsole = m => { if (m.EndsWith("actionQuery c8f7420a0001")) lock (availableAtQuery) availableAtQuery.Add(unit.isAvailable); };
+                    };
                     a.Stop();
                     b.Start();
 
                     // The first miss fails the poll, whose rescan finds the new gateway: still available.
+                    // The next poll's miss is the second, which makes it unavailable.
                     until(() => count(log, "update c8f7420a0001 False") == 1, 30000);
                     Assert.False(unit.isAvailable);
                     Assert.True(availableAtRescan);
                     Assert.Equal(2, gree.units.Count);
+                    until(() => { lock (availableAtQuery) return availableAtQuery.Count >= 2; });
+                    lock (availableAtQuery) Assert.Equal(new[] { true, false }, availableAtQuery.Take(2));
 
                     int updates = count(log, "update c8f7420a0001 True");
                     a.Start();
