@@ -85,17 +85,19 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void DisablingShowsDisabledPageAndStopsEvents()
+        public void StartedDisabledShowsDisabledPageUntilToggledOn()
         {
-            start(true, "TempScale=Metric", "stSensorTemperatureHigh=24");
-            Assert.Contains("<textList", prop<string>(DevicePropName.solnotecHomeFeedback));
-
-            owner.Actions[DeviceAction.enableToggle](null);
+            start(true, "TempScale=Metric", "stSensorTemperatureHigh=24", "attrEnabled=false");
+            Assert.False(prop<bool>(DevicePropName.solnotecEnabled));
             Assert.DoesNotContain("<textList", prop<string>(DevicePropName.solnotecHomeFeedback));
             Assert.Equal(CPLLCUIConst.solnotecDeviceDisabled, prop<string>(DevicePropName.solnotecPromptFeedback));
+            report(26);
+            Assert.Equal(new[] { "Device Disabled" }, events);
 
-            report(20);
-            Assert.Equal(new[] { "Temperature Above High", "Device Disabled" }, events);
+            owner.Actions[DeviceAction.enableToggle](null);
+            Assert.True(prop<bool>(DevicePropName.solnotecEnabled));
+            Assert.Contains("<textList", prop<string>(DevicePropName.solnotecHomeFeedback));
+            Assert.Equal(new[] { "Device Disabled", "Device Enabled" }, events);
         }
 
         [Fact]

@@ -1,6 +1,6 @@
 /*
  * A button on the page: its text, icon and enabled state as properties, a press action that calls
- * onButtonPressed while enabled, and a pressed event.
+ * onButtonPressed while enabled.
  */
 using System;
 using SOLNOTEC.SDK.Device;
@@ -27,8 +27,6 @@ namespace SOLNOTEC.SDK.Extension
 
         public string pressAction => key + "Press";
 
-        private string pressedEvent => key + "Pressed";
-
         public void establishProperties()
         {
             newProperty(key + "Text", Value.text, Value.uiText);
@@ -42,12 +40,11 @@ namespace SOLNOTEC.SDK.Extension
                 owner.Actions[pressAction] = _ => press();
         }
 
+        /// <summary>
+        /// The button has no event of its own.
+        /// </summary>
         public void establishEvents()
         {
-            SOLNOTECEvent.Remove(owner, pressedEvent);
-
-            if (owner.Settings.hasEvents)
-                owner.Events[pressedEvent] = Value.uiText + " Pressed";
         }
 
         public string createUI(int indent)
@@ -81,7 +78,6 @@ namespace SOLNOTEC.SDK.Extension
             if (!enabled)
                 return;
 
-            owner.raiseEvent(pressedEvent);
             onButtonPressed?.Invoke();
         }
     }

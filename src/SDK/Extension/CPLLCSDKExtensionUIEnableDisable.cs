@@ -27,13 +27,15 @@ namespace SOLNOTEC.SDK.Extension
         }
 
         /// <summary>
-        /// Anything but "false" leaves the page enabled.
+        /// Anything but "false" leaves the page enabled; the property and the change event follow.
         /// </summary>
         public void retrieveAttributes()
         {
             State = !string.Equals(owner._Base.getString(DeviceAttr.enabled).Trim(), "false", StringComparison.OrdinalIgnoreCase);
             owner.isEnabled = State;
             trace($"State {State}");
+            setProperty(DevicePropName.solnotecEnabled, State);
+            disabledEvent?.Update(!State);
         }
 
         public void establishProperties()

@@ -44,6 +44,7 @@ namespace SOLNOTEC.SDK.Extension
                 pin = owner._Base.getString(DeviceAttr.pinCode).Trim();
                 stopTimer();
                 locked = hasPinCode;
+                setProperty(DevicePropName.solnotecPinLocked, locked);
             }
         }
 

@@ -15,7 +15,7 @@ namespace SOLNOTEC.SDK.Extension
 
         protected readonly ICPLLCOwner owner;
         protected readonly int order;
-        private bool quiet;
+        private bool quiet = true;
 
         public SOLNOTECExtensionUIBase(ICPLLCOwner owner, int order)
         {
@@ -24,7 +24,7 @@ namespace SOLNOTEC.SDK.Extension
         }
 
         /// <summary>
-        /// Outside testing the extension traces nothing.
+        /// Outside testing the extension traces nothing; one never linked stays quiet.
         /// </summary>
         public void Link(bool testing)
         {
