@@ -114,7 +114,7 @@ namespace SOLNOTEC.Support
         /// Registers a transport connection before any bytes arrive. A second accept with the same
         /// id replaces the entry and then shuts the old connection down outside the lock. That
         /// raises onClosed for the old connection if it was open, but does not call its drop
-        /// delegate. Connections without an id or send delegate, and any arriving after Dispose,
+        /// delegate; the close that the old transport reports later is then ignored. Connections without an id or send delegate, and any arriving after Dispose,
         /// are ignored.
         /// </summary>
         public void accepted(string id, Func<byte[], bool> send, Action drop)
@@ -128,6 +128,8 @@ namespace SOLNOTEC.Support
             lock (_clientsLock)
             {
                 _clients.TryGetValue(id, out stale);
+                if (stale != null)
+                    incoming.staleCloses = stale.staleCloses + 1;
                 _clients[id] = incoming;
                 // The second timer argument is Math.Max(5, SilentSeconds / 3): 60 gives 20, and 9
                 // gives 5.
@@ -197,6 +199,12 @@ namespace SOLNOTEC.Support
             {
                 if (!_clients.TryGetValue(id, out client))
                     return;
+                // A report from a transport that a reconnect replaced leaves the new entry alone.
+                if (client.staleCloses > 0)
+                {
+                    client.staleCloses--;
+                    return;
+                }
                 _clients.Remove(id);
             }
 
@@ -781,6 +789,10 @@ namespace SOLNOTEC.Support
             /// Set to 1 by the first Interlocked.Exchange in shutdown.
             /// </summary>
             public int closeSignaled;
+            /// <summary>
+            /// Close reports still owed by the transports this entry replaced under the same id.
+            /// </summary>
+            public int staleCloses;
             public readonly object readLock = new object();
             public readonly object writeLock = new object();
             /// <summary>

@@ -45,9 +45,8 @@ namespace SOLNOTEC.Support
         {
             try
             {
-                if (_Queue.IsAddingCompleted)
-                    return;
-                _Queue.CompleteAdding();
+                if (!_Queue.IsAddingCompleted)
+                    _Queue.CompleteAdding();
                 if (join && Thread.CurrentThread != _Worker)
                     _Worker?.Join(1000);
             }

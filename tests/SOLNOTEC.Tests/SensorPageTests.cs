@@ -56,6 +56,7 @@ namespace SOLNOTEC.Tests
             Assert.Equal(77, prop<double>(DevicePropName.solnotecTemperature));
             Assert.Equal(new[] { "Temperature Above High" }, events);
             Assert.Equal("77°F", prop<string>(DevicePropName.solnotecPromptName));
+            Assert.Equal(settings.iconOpen, prop<string>(DevicePropName.solnotecPromptIcon));
 
             report(20);
             Assert.Equal(68, prop<double>(DevicePropName.solnotecTemperature));

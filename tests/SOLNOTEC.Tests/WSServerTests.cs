@@ -174,6 +174,17 @@ namespace SOLNOTEC.Tests
             Assert.Equal("opened c3 /room?x=1 ", next());
             dropped.Abort();
             Assert.Equal("closed c3 connection closed", next());
+
+            // A client back under the same id: the replaced transport's later close report leaves
+            // the new connection open, and only the new transport's report closes it.
+            server.accepted("r", bytes => true, null);
+            server.accepted("r", bytes => true, null);
+            server.received("r", utf8("GET /r HTTP/1.1\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\nSec-WebSocket-Version: 13\r\n\r\n"));
+            Assert.Equal("opened r /r ", next());
+            server.closed("r");
+            Assert.True(server.Send("r", "still open"));
+            server.closed("r");
+            Assert.Equal("closed r connection closed", next());
             nothingMore();
             Assert.Empty(server.connections);
         }

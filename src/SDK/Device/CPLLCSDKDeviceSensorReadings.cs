@@ -898,7 +898,7 @@ namespace SOLNOTEC.SDK.Device
             {
                 ((SOLNOTECProperty<string>)_owner.Properties[DevicePropName.solnotecHomeIcon]).Value = ivcoState;
                 ((SOLNOTECProperty<string>)_owner.Properties[DevicePropName.solnotecHomeName]).Value = _settings.uiTitle;
-                ((SOLNOTECProperty<string>)_owner.Properties[DevicePropName.solnotecPromptIcon]).Value = stateFeedback;
+                ((SOLNOTECProperty<string>)_owner.Properties[DevicePropName.solnotecPromptIcon]).Value = ivcoState;
                 ((SOLNOTECProperty<string>)_owner.Properties[DevicePropName.solnotecPromptName]).Value = stateFeedback;
             }
         }
@@ -942,7 +942,7 @@ namespace SOLNOTEC.SDK.Device
 
         private string ceGetTemperature(double e)
         {
-            return $"{ceConvertTemperature(e)}°{(ceIsDesiredScale() ? SOLNOTECEnums.TEMPERATURE_SCALE_Celsius : SOLNOTECEnums.TEMPERATURE_SCALE_Fahrenheit)}";
+            return $"{Math.Round(ceConvertTemperature(e), 1)}°{(ceIsDesiredScale() ? SOLNOTECEnums.TEMPERATURE_SCALE_Celsius : SOLNOTECEnums.TEMPERATURE_SCALE_Fahrenheit)}";
         }
 
         /// <summary>
@@ -1210,7 +1210,7 @@ namespace SOLNOTEC.SDK.Device
             {
                 addField(_device.waterMeter.hasFlowRate, _device.waterMeter.flowRateReported, "FlowRate", () => ceGetFlowReported(_device.waterMeter.flowRate));
                 addField(_device.waterMeter.hasUsageToday, _device.waterMeter.usageTodayReported, "UsageToday", () => ceGetWaterReported(_device.waterMeter.usageToday));
-                addField(_device.waterMeter.hasUsageMonth, _device.waterMeter.usageMonthReported, "UsageMonth", () => $"{_device.waterMeter.usageMonth} {FlowConst.NameFlow}");
+                addField(_device.waterMeter.hasUsageMonth, _device.waterMeter.usageMonthReported, "UsageMonth", () => ceGetWaterReported(_device.waterMeter.usageMonth));
             }
 
             return fields;
