@@ -114,7 +114,8 @@ namespace SOLNOTEC.Support
         /// Registers a transport connection before any bytes arrive. A second accept with the same
         /// id replaces the entry and then shuts the old connection down outside the lock. That
         /// raises onClosed for the old connection if it was open, but does not call its drop
-        /// delegate; the close that the old transport reports later is then ignored. Connections without an id or send delegate, and any arriving after Dispose,
+        /// delegate; the close that the old transport reports later is then ignored.
+        /// Connections without an id or send delegate, and any arriving after Dispose,
         /// are ignored.
         /// </summary>
         public void accepted(string id, Func<byte[], bool> send, Action drop)

@@ -128,9 +128,4 @@ namespace SOLNOTEC.SDK.Device
     {
         public const string PowerUnits = "W";
     }
-
-    public static class FlowConst
-    {
-        public const string NameFlow = "Gallons";
-    }
 }
