@@ -52,7 +52,7 @@ namespace SOLNOTEC.SDK.Data
         public void addTempScale(bool metric, string title)
         {
             add(DevicePropName.solnotecTempScale, title, string.Empty, "scale",
-                metric ? EUTResourcesCMPRINT.solnotecLengthTemperatureMetric : EUTResourcesCMPRINT.solnotecLengthTemperatureImperial);
+                metric ? DisplayScale.solnotecLengthTemperatureMetric : DisplayScale.solnotecLengthTemperatureImperial);
         }
 
         public void addString(string key, string title, string units, string deflt, bool numeric, bool secret)

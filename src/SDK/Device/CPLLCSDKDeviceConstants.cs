@@ -87,7 +87,7 @@ namespace SOLNOTEC.SDK.Device
         public const string solnotecNotFound = "No Readings";
     }
 
-    public static class EUTResourcesCMPRINT
+    public static class DisplayScale
     {
         public const string solnotecLengthTemperatureImperial = "Imperial";
         public const string solnotecLengthTemperatureMetric = "Metric";

@@ -106,7 +106,7 @@ namespace SOLNOTEC.SDK.Device
 
         /// <summary>
         /// Any value other than none turns on the open/close state handling: state text, state
-        /// property and the StateClose/StateOpen event pair, all gated by ceHasStateButton.
+        /// property and the StateClose/StateOpen event pair, all gated by ceIsStateKind.
         /// </summary>
         public SOLNOTECSensorKind Kind { get; private set; }
         private ICPLLCOwner _owner;
@@ -117,7 +117,7 @@ namespace SOLNOTEC.SDK.Device
         private CPLLCSDKExtensionUIEnableDisable ExtUIEnable;
         private CPLLCSDKExtensionUIPinCode ExtUIPinCode;
         private CPLLCSDKExtensionUITextList ExtUIFields;
-        private CPLLCSDKExtensionUIButton ExtUIStateButton;
+        private CPLLCSDKExtensionUIButton ExtUIResetButton;
         private SOLNOTECChangeEvent EvStateOn;
         private Action<string> _onConsole;
         /// <summary>
@@ -181,7 +181,7 @@ namespace SOLNOTEC.SDK.Device
                 _extras = new StatusControl(_owner, _device);
 
                 if (_device.powerMeter != null && _device.powerMeter.canResetEnergy)
-                    ExtUIStateButton = new CPLLCSDKExtensionUIButton(_owner, null, 30, new CPLLCSDKUIXButton
+                    ExtUIResetButton = new CPLLCSDKExtensionUIButton(_owner, null, 30, new CPLLCSDKUIXButton
                     {
                         text = CPLLCUIConst.solnotecButtonReset,
                         uiText = CPLLCUIConst.solnotecButtonReset,
@@ -240,7 +240,7 @@ namespace SOLNOTEC.SDK.Device
             ExtUIScreen?.Dispose();
             ExtUIPinCode?.Dispose();
             ExtUIFields?.Dispose();
-            ExtUIStateButton?.Dispose();
+            ExtUIResetButton?.Dispose();
         }
 
         /// <summary>
@@ -275,20 +275,20 @@ namespace SOLNOTEC.SDK.Device
                 _extras.SetConsoleHandler(_onConsole);
                 _extras.ExceptionHandler = onException;
 
-                if (ExtUIStateButton != null)
+                if (ExtUIResetButton != null)
                 {
-                    ExtUIStateButton.onConsole = _onConsole;
-                    ExtUIStateButton.onException += onException;
-                    // A press runs ueRefreshStateTimer, which extends the PIN timer and then asks
+                    ExtUIResetButton.onConsole = _onConsole;
+                    ExtUIResetButton.onException += onException;
+                    // A press runs ueResetPressed, which extends the PIN timer and then asks
                     // for an energy reset.
-                    ExtUIStateButton.onButtonPressed = ueRefreshStateTimer;
+                    ExtUIResetButton.onButtonPressed = ueResetPressed;
                 }
 
                 ExtUIPinCode.onConsole = _onConsole;
                 ExtUIPinCode.onException += onException;
                 ExtUIPinCode.Link(_settings.isTesting);
 
-                ExtUIPinCode.onPinLocked += ueRefreshPinState;
+                ExtUIPinCode.onPinLocked += ueRefreshPinLocked;
 
                 ExtUIPinCode.onPinUnLocked += ueRefreshPinUnLocked;
 
@@ -337,7 +337,7 @@ namespace SOLNOTEC.SDK.Device
                 {
                     _owner._Base.addControlsTitle(_settings.uiTitle);
 
-                    if (ceHasStateButton())
+                    if (ceIsStateKind())
                     {
                         _owner._Base.addControlsClose(_settings.iconClose, _settings.textClose, _settings.uiClose, _settings.uiCloseFeedback);
                         _owner._Base.addControlsOpen(_settings.iconOpen, _settings.textOpen, _settings.uiOpen, _settings.uiOpenFeedback);
@@ -397,7 +397,7 @@ namespace SOLNOTEC.SDK.Device
             {
                 // A row without a source gets null even if a value is stored under its key, which
                 // keeps it out of ceUpdateEvents.
-                slot.Threshold = slot.HasSource() ? ceGetDouble(_owner._Base.getString(slot.ReadingKey)) : (double?)null;
+                slot.Threshold = slot.HasSource() ? ceGetDouble(_owner._Base.getString(slot.ReadingKey)) : null;
                 // Triggers are reset after their thresholds reload, and the state trigger next,
                 // before update feeds them again.
                 slot.ChangeTrigger?.Reset();
@@ -405,10 +405,9 @@ namespace SOLNOTEC.SDK.Device
 
             EvStateOn?.Reset();
 
-            var dbg = ceGetSensorRows();
             // Null thresholds appear as empty items in this joined line.
             onConsole?.Invoke($"Device: {_device.Name} RetrieveAttributes {_settings.tempScale} "
-                + $"{string.Join(" ", dbg.Select(d => d.Threshold))}");
+                + $"{string.Join(" ", ceGetSensorRows().Select(d => d.Threshold))}");
 
             update();
         }
@@ -432,7 +431,7 @@ namespace SOLNOTEC.SDK.Device
 
             _settings.iconOpen = ceGetAttrString(DeviceAttr.OpenCloseNotify.iconOpen, _settings.iconOpen);
 
-            if (!ceHasStateButton())
+            if (!ceIsStateKind())
                 return;
 
             _settings.uiOpen = ceGetAttrString(DeviceAttr.OpenCloseNotify.uiOpen, _settings.uiOpen);
@@ -614,7 +613,7 @@ namespace SOLNOTEC.SDK.Device
 
                 ExtUIFields.establishProperties();
 
-                ExtUIStateButton?.establishProperties();
+                ExtUIResetButton?.establishProperties();
 
                 if (_device.hasTemperature)
                     ceEstablishProperty(DevicePropName.solnotecTemperature, "Temperature", getDisplayTemperature());
@@ -630,7 +629,7 @@ namespace SOLNOTEC.SDK.Device
 
                 // The state property's description is the friendly name built from the cover type
                 // and the close state. Its value is the device's isOn flag.
-                if (ceHasStateButton())
+                if (ceIsStateKind())
                     ceEstablishProperty(DevicePropName.solnotecState, SOLNOTECExtensionUIBase.friendlyName(_settings.coverType, SOLNOTECEnums.USER_INTERACTION_STATE_Close), _device.isOn);
 
                 _extras.EnsureBatteryProperties();
@@ -686,7 +685,7 @@ namespace SOLNOTEC.SDK.Device
 
             ExtUIPinCode?.establishActions();
 
-            ExtUIStateButton?.establishActions();
+            ExtUIResetButton?.establishActions();
         }
 
         /// <summary>
@@ -731,7 +730,7 @@ namespace SOLNOTEC.SDK.Device
 
                 ExtUIPinCode?.establishEvents();
 
-                ExtUIStateButton?.establishEvents();
+                ExtUIResetButton?.establishEvents();
 
                 SOLNOTECEvent.Remove(_owner, DeviceEvent.StateClose);
 
@@ -753,7 +752,7 @@ namespace SOLNOTEC.SDK.Device
 
                 // Close is the begin id and open the end id. Each description is the cover type
                 // followed by the matching feedback text.
-                if (ceHasStateButton())
+                if (ceIsStateKind())
                     EvStateOn = ceEstablishEvent(DeviceEvent.StateClose, _settings.coverType + " " + ceGetCloseText(),
                                                  DeviceEvent.StateOpen, _settings.coverType + " " + ceGetOpenText());
 
@@ -846,7 +845,7 @@ namespace SOLNOTEC.SDK.Device
             return CPLLCSDKUIX.uiHeader(_settings.hasHome, _settings.hasRoom, false, _settings.hasTileOnly, _settings.hasPin)
                  + CPLLCSDKUIX.uiPageBegin(CPLLCUIConst.solnotecDisplay, true)
                  + ExtUIPinCode?.createUI(15)
-                 + ceCreateHomeStateButton()
+                 + ceCreateHomeResetButton()
                  + ExtUIFields.createUI(12)
                  + CPLLCSDKUIX.uiPageEnd()
                  + CPLLCSDKUIX.uiFooter(string.Empty);
@@ -855,16 +854,16 @@ namespace SOLNOTEC.SDK.Device
         /// <summary>
         /// Empty when there is no reset button, so the page then has no control group.
         /// </summary>
-        private string ceCreateHomeStateButton()
+        private string ceCreateHomeResetButton()
         {
-            onConsole?.Invoke($"Device: {_device.Name} ceCreateHomeStateButton {(ExtUIStateButton != null)}");
+            onConsole?.Invoke($"Device: {_device.Name} ceCreateHomeResetButton {(ExtUIResetButton != null)}");
 
-            if (ExtUIStateButton == null)
+            if (ExtUIResetButton == null)
                 return string.Empty;
 
             return CPLLCSDKUIX.uiControlGroupBegin(DevicePropName.solnotecGroupStateControls, 12)
                  + CPLLCSDKUIX.uiButtonGroupBegin(15)
-                 + ExtUIStateButton.createUI(18)
+                 + ExtUIResetButton.createUI(18)
                  + CPLLCSDKUIX.uiButtonGroupEnd(15)
                  + CPLLCSDKUIX.uiControlGroupEnd(12);
         }
@@ -890,15 +889,15 @@ namespace SOLNOTEC.SDK.Device
         private void uiRefreshHome(bool state)
         {
             string stateFeedback = state ? ceCreateFeedback() : CPLLCUIConst.solnotecDeviceDisabled;
-            string ivcoState = ceHasStateButton() && _device.isOn ? _settings.iconClose : _settings.iconOpen;
+            string iconState = ceIsStateKind() && _device.isOn ? _settings.iconClose : _settings.iconOpen;
 
-            onConsole?.Invoke($"Device: {_device.Name} ivcoHome {ivcoState} {stateFeedback}");
+            onConsole?.Invoke($"Device: {_device.Name} iconHome {iconState} {stateFeedback}");
 
             using (_owner.Base.PropertyChangeTracker.StartBatchedUpdate(false))
             {
-                ((SOLNOTECProperty<string>)_owner.Properties[DevicePropName.solnotecHomeIcon]).Value = ivcoState;
+                ((SOLNOTECProperty<string>)_owner.Properties[DevicePropName.solnotecHomeIcon]).Value = iconState;
                 ((SOLNOTECProperty<string>)_owner.Properties[DevicePropName.solnotecHomeName]).Value = _settings.uiTitle;
-                ((SOLNOTECProperty<string>)_owner.Properties[DevicePropName.solnotecPromptIcon]).Value = ivcoState;
+                ((SOLNOTECProperty<string>)_owner.Properties[DevicePropName.solnotecPromptIcon]).Value = iconState;
                 ((SOLNOTECProperty<string>)_owner.Properties[DevicePropName.solnotecPromptName]).Value = stateFeedback;
             }
         }
@@ -925,7 +924,7 @@ namespace SOLNOTEC.SDK.Device
             if (sb.Count == 0)
                 sb.Add(ceGetNotFound());
 
-            if (ceHasStateButton())
+            if (ceIsStateKind())
                 sb.Insert(0, _device.isOn ? ceGetCloseText() : ceGetOpenText());
 
             return string.Join(" ", sb.Where(d => !string.IsNullOrWhiteSpace(d)));
@@ -981,10 +980,10 @@ namespace SOLNOTEC.SDK.Device
             string desiredDisplay = _settings.tempScale;
             double unitsToHpa = ceGetUnitsToHpa(units);
 
-            if (unitsToHpa > 0 && desiredDisplay == EUTResourcesCMPRINT.solnotecLengthTemperatureImperial)
+            if (unitsToHpa > 0 && desiredDisplay == DisplayScale.solnotecLengthTemperatureImperial)
                 return $"{(_device.pressure * unitsToHpa * 0.02953):F1} inHg";
 
-            if (unitsToHpa > 0 && desiredDisplay == EUTResourcesCMPRINT.solnotecLengthTemperatureMetric)
+            if (unitsToHpa > 0 && desiredDisplay == DisplayScale.solnotecLengthTemperatureMetric)
                 return $"{(_device.pressure * unitsToHpa):F1} hPa";
 
             return $"{_device.pressure} {units}".Trim();
@@ -996,9 +995,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         private static double ceGetUnitsToHpa(string units)
         {
-            string u = units.ToLowerInvariant();
-
-            switch (u)
+            switch (units.ToLowerInvariant())
             {
                 case "hpa": case "mb": case "mbar": return 1.0;
                 case "kpa": return 10.0;
@@ -1011,7 +1008,7 @@ namespace SOLNOTEC.SDK.Device
             return 0.0;
         }
 
-        private bool ceHasStateButton()
+        private bool ceIsStateKind()
         {
             return Kind != SOLNOTECSensorKind.none;
         }
@@ -1040,7 +1037,7 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         private bool ceUsesLiters()
         {
-            return _settings.tempScale == EUTResourcesCMPRINT.solnotecLengthTemperatureMetric;
+            return _settings.tempScale == DisplayScale.solnotecLengthTemperatureMetric;
         }
 
         /// <summary>
@@ -1098,7 +1095,7 @@ namespace SOLNOTEC.SDK.Device
                     ((SOLNOTECProperty<bool>)_owner.Properties[DevicePropName.solnotecOnline]).Value = _device.isAvailable;
 
                     ExtUIFields.setLines(ceCreateFields());
-                    ExtUIStateButton?.updateUI(ExtUIStateButton.Value.text, ExtUIStateButton.Value.icon, true, _device.isAvailable);
+                    ExtUIResetButton?.updateUI(ExtUIResetButton.Value.text, ExtUIResetButton.Value.icon, true, _device.isAvailable);
 
                     if (_device.hasTemperature && _device.temperatureReported)
                         ceUpdateProperty(DevicePropName.solnotecTemperature, getDisplayTemperature());
@@ -1112,7 +1109,7 @@ namespace SOLNOTEC.SDK.Device
                     if (ceHasWaterUsage() && _device.waterMeter.usageTodayReported)
                         ceUpdateProperty(DevicePropName.solnotecWaterUsageToday, Math.Round(ceConvertVolume(_device.waterMeter.usageToday), 1));
 
-                    if (ceHasStateButton())
+                    if (ceIsStateKind())
                         ceUpdateProperty(DevicePropName.solnotecState, _device.isOn);
                 }
 
@@ -1139,7 +1136,7 @@ namespace SOLNOTEC.SDK.Device
             if (!_device.isAvailable)
                 return fields;
 
-            if (ceHasStateButton())
+            if (ceIsStateKind())
                 fields.Add(SOLNOTECExtensionUIBase.friendlyName(_settings.coverType, _device.isOn ? ceGetCloseText() : ceGetOpenText()));
 
             fields.AddRange(ceGetReadingFields(false));
@@ -1225,7 +1222,7 @@ namespace SOLNOTEC.SDK.Device
             if (!_device.isAvailable || !(ExtUIEnable?.State ?? true))
                 return;
 
-            if (ceHasStateButton())
+            if (ceIsStateKind())
                 EvStateOn?.Update(_device.isOn);
 
             foreach (SensorRow slot in ceGetSensorRows().Where(d => d.HasSource() && d.IsReportedSource() && d.Threshold.HasValue))
@@ -1251,7 +1248,7 @@ namespace SOLNOTEC.SDK.Device
                 ExtUIEnable?.initializeUI();
                 ExtUIPinCode?.initializeUI();
                 ExtUIFields.initializeUI();
-                ExtUIStateButton?.initializeUI();
+                ExtUIResetButton?.initializeUI();
             }
 
             uiRefreshHome(ExtUIEnable?.State ?? true);
@@ -1295,9 +1292,9 @@ namespace SOLNOTEC.SDK.Device
         /// The reset button's handler: any press keeps the PIN session alive before the energy
         /// reset is attempted.
         /// </summary>
-        private void ueRefreshStateTimer()
+        private void ueResetPressed()
         {
-            onConsole?.Invoke($"Device: {_device.Name} ueRefreshStateTimer");
+            onConsole?.Invoke($"Device: {_device.Name} ueResetPressed");
             ExtUIPinCode?.timerExtend();
 
             resetEnergy();
@@ -1307,9 +1304,9 @@ namespace SOLNOTEC.SDK.Device
         /// On lock, hasPin is copied from the PIN extension. ceCreateHomeFeedback passes it to the
         /// header the next time the page is built.
         /// </summary>
-        private void ueRefreshPinState()
+        private void ueRefreshPinLocked()
         {
-            onConsole?.Invoke($"Device: {_device.Name} ueRefreshPinState");
+            onConsole?.Invoke($"Device: {_device.Name} ueRefreshPinLocked");
 
             _settings.hasPin = ExtUIPinCode.hasPinCode;
         }

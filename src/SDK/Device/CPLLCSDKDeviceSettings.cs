@@ -40,9 +40,9 @@ namespace SOLNOTEC.SDK.Device
         /// </summary>
         public bool isCelsius(bool deviceDefault)
         {
-            if (tempScale == EUTResourcesCMPRINT.solnotecLengthTemperatureMetric)
+            if (tempScale == DisplayScale.solnotecLengthTemperatureMetric)
                 return true;
-            if (tempScale == EUTResourcesCMPRINT.solnotecLengthTemperatureImperial)
+            if (tempScale == DisplayScale.solnotecLengthTemperatureImperial)
                 return false;
             return deviceDefault;
         }
