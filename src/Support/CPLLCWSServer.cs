@@ -50,7 +50,7 @@ namespace SOLNOTEC.Support
         /// Cap on buffered bytes while no blank line ending the request headers has been seen.
         /// </summary>
         private const int MAX_HEADER_BYTES = 16384;
-        private const string INVALID = "Bad Request";
+        private const string BAD_REQUEST = "Bad Request";
         private const string HDR_KEY = "Sec-WebSocket-Key";
         /// <summary>
         /// Fixed GUID the WebSocket handshake appends to the client's key before hashing.
@@ -274,7 +274,7 @@ namespace SOLNOTEC.Support
             if (terminator < 0)
             {
                 if (whole.Length > MAX_HEADER_BYTES)
-                    reject(client, 400, INVALID, "Upgrade request headers exceeded the accepted size.");
+                    reject(client, 400, BAD_REQUEST, "Upgrade request headers exceeded the accepted size.");
                 return false;
             }
 
@@ -306,17 +306,17 @@ namespace SOLNOTEC.Support
             // passes.
             if (requestLine.Length < 3 || requestLine[0] != "GET" || String.IsNullOrEmpty(key) || conn == null || conn.IndexOf("Upgrade", StringComparison.OrdinalIgnoreCase) < 0)
             {
-                reject(client, 400, INVALID, "The request was not a valid websocket upgrade.");
+                reject(client, 400, BAD_REQUEST, "The request was not a valid websocket upgrade.");
                 return false;
             }
 
-            // Protocol holds the request target, which is the second token of the request line.
-            client.Protocol = requestLine[1];
+            // The path is the request target, which is the second token of the request line.
+            client.Path = requestLine[1];
 
             int decision = 101;
             if (onUpgrade != null)
             {
-                try { decision = onUpgrade(client.Id, client.Protocol, headers); }
+                try { decision = onUpgrade(client.Id, client.Path, headers); }
                 catch (Exception ex) { onException?.Invoke("CPLLCWSServer.tryHandshake() - onUpgrade handler threw", ex); decision = 500; }
             }
             if (decision != 101)
@@ -359,10 +359,10 @@ namespace SOLNOTEC.Support
             // Bytes after the blank line may already be the first frames, so they become the new
             // inbox and the frame loop in received handles them at once. For example, 200 buffered
             // bytes with the terminator at 150 leave 46 bytes.
-            int offset = whole.Length - (terminator + 4);
+            int leftover = whole.Length - (terminator + 4);
             client.inbox = new MemoryStream();
-            if (offset > 0)
-                client.inbox.Write(whole, terminator + 4, offset);
+            if (leftover > 0)
+                client.inbox.Write(whole, terminator + 4, leftover);
 
             // Shares this lock with shutdown. If the connection was shut down during the handshake
             // it must not be marked open, or onOpened would fire with no onClosed to follow.
@@ -372,8 +372,8 @@ namespace SOLNOTEC.Support
                     return false;
                 client.IsOpen = true;
             }
-            onConsole?.Invoke("CPLLCWSServer.tryHandshake() - Connection negotiated (" + client.Id + ") path (" + client.Protocol + ") subprotocol (" + selected + ")");
-            try { onOpened?.Invoke(client.Id, client.Protocol, selected); }
+            onConsole?.Invoke("CPLLCWSServer.tryHandshake() - Connection negotiated (" + client.Id + ") path (" + client.Path + ") subprotocol (" + selected + ")");
+            try { onOpened?.Invoke(client.Id, client.Path, selected); }
             catch (Exception ex) { onException?.Invoke("CPLLCWSServer.tryHandshake() - onOpened handler threw", ex); }
             return true;
         }
@@ -404,7 +404,7 @@ namespace SOLNOTEC.Support
         {
             switch (status)
             {
-                case 400: return INVALID;
+                case 400: return BAD_REQUEST;
                 case 401: return "Unauthorized";
                 case 403: return "Forbidden";
                 case 404: return "Not Found";
@@ -805,7 +805,7 @@ namespace SOLNOTEC.Support
             /// Payload of the message currently being reassembled.
             /// </summary>
             public MemoryStream payload = new MemoryStream();
-            public string Protocol = String.Empty;
+            public string Path = String.Empty;
             public long LastActivityTicks = DateTime.UtcNow.Ticks;
         }
     }

@@ -64,7 +64,7 @@ public partial class MdnsBrowser : IDisposable
     /// Keyed by host name with the IPv4 address text from A records as value, so a lookup goes
     /// instance to _targets host to this table.
     /// </summary>
-    private Dictionary<string, string> _hostnames;
+    private Dictionary<string, string> _hostAddresses;
     /// <summary>
     /// Instance name to the source address of the datagram that carried its PTR, used when no A
     /// record resolves the host.
@@ -106,7 +106,7 @@ public partial class MdnsBrowser : IDisposable
                 _pending = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 _targets = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 _ports = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
-                _hostnames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                _hostAddresses = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 _addresses = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                 _txts = new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
                 _reported = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -115,8 +115,8 @@ public partial class MdnsBrowser : IDisposable
 
             // Two forms of the same question: the listeners send one with the unicast-response bit
             // set, and the shared receiver sends one without it.
-            byte[] txQuestion = BuildQuestion(_service, true);
-            byte[] txBrowse = BuildQuestion(_service, false);
+            byte[] unicastQuestion = BuildQuestion(_service, true);
+            byte[] multicastQuestion = BuildQuestion(_service, false);
             IPEndPoint destination = new IPEndPoint(IPAddress.Parse("224.0.0.251"), 5353);
             List<MulticastListener> probes = new List<MulticastListener>();
 
@@ -142,7 +142,7 @@ public partial class MdnsBrowser : IDisposable
                 rxUdp.multicastTtl = 255;
                 rxUdp.Start();
 
-                Stopwatch deadline = Stopwatch.StartNew();
+                Stopwatch elapsed = Stopwatch.StartNew();
                 // Send times back off by doubling; for seconds=3, totalMs is 3000 and interval
                 // starts at min(1100, 1000)=1000, so questions go out at 0 ms and about 1000 ms,
                 // then the loop sleeps 2000 ms and stops because interval now covers the rest.
@@ -152,12 +152,12 @@ public partial class MdnsBrowser : IDisposable
                 while (true)
                 {
                     foreach (MulticastListener probe in probes)
-                        probe.Send(txQuestion, destination);
+                        probe.Send(unicastQuestion, destination);
 
                     if (rxUdp.IsRunning)
-                        rxUdp.Send(txBrowse, destination);
+                        rxUdp.Send(multicastQuestion, destination);
 
-                    int remain = totalMs - (int)deadline.ElapsedMilliseconds;
+                    int remain = totalMs - (int)elapsed.ElapsedMilliseconds;
                     if (remain <= 0)
                         break;
 
@@ -182,7 +182,7 @@ public partial class MdnsBrowser : IDisposable
             {
                 // Instances whose SRV or A record never arrived are still reported, using whatever
                 // partial data exists, such as the PTR sender address and port 0.
-                foreach (string name in _pending.Where(IsNewMatch).ToList())
+                foreach (string name in _pending.Where(IsUnreported).ToList())
                     Emit(name);
                 found.AddRange(_found);
             }
@@ -358,7 +358,7 @@ public partial class MdnsBrowser : IDisposable
                         case 1: // A -- hostname -> IPv4
                             // Only 4-byte data is taken as an IPv4 address.
                             if (rdLength == 4)
-                                _hostnames[name] = new IPAddress(new byte[] { data[rd], data[rd + 1], data[rd + 2], data[rd + 3] }).ToString();
+                                _hostAddresses[name] = new IPAddress(new byte[] { data[rd], data[rd + 1], data[rd + 2], data[rd + 3] }).ToString();
                             break;
                     }
 
@@ -371,7 +371,7 @@ public partial class MdnsBrowser : IDisposable
                 // instance is emitted as soon as its SRV target has an A record.
                 foreach (string instance in _pending.Where(IsResolvable).ToList())
                 {
-                    if (_hostnames.ContainsKey(_targets[instance]))
+                    if (_hostAddresses.ContainsKey(_targets[instance]))
                         Emit(instance);
                 }
             }
@@ -393,7 +393,7 @@ public partial class MdnsBrowser : IDisposable
         string address;
         // The address prefers the A record of the SRV host and otherwise uses the PTR sender
         // address; the port stays 0 when no SRV record arrived.
-        if (host == null || !_hostnames.TryGetValue(host, out address))
+        if (host == null || !_hostAddresses.TryGetValue(host, out address))
             _addresses.TryGetValue(instance, out address);
         _ports.TryGetValue(instance, out int port);
 
@@ -485,7 +485,7 @@ public partial class MdnsBrowser : IDisposable
         onConsole?.Invoke("mdns: " + e.Message);
     }
 
-    private bool IsNewMatch(string name)
+    private bool IsUnreported(string name)
     {
         return !_reported.Contains(name);
     }

@@ -21,7 +21,7 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Captured on the constructing thread and assigned again on the worker before it drains.
         /// </summary>
-        private readonly object _AmbientId = SOLNOTECPolling.ambient;
+        private readonly object _Ambient = SOLNOTECPolling.ambient;
         private Thread _Worker;
         private BlockingCollection<T> _Queue;
 
@@ -121,7 +121,7 @@ namespace SOLNOTEC.Support
         private void drainLoop()
         {
             onConsole?.Invoke("SOLNOTEC.Support.PCQueue.drainLoop() - " + _Name + " drainLoop anchor aquired");
-            SOLNOTECPolling.ambient = _AmbientId;
+            SOLNOTECPolling.ambient = _Ambient;
             try
             {
                 foreach (T item in _Queue.GetConsumingEnumerable())

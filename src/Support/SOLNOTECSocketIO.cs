@@ -193,14 +193,14 @@ namespace SOLNOTEC.Support
             // outside it. Setting closed makes any racing Teardown return early. Detaching
             // onClosed and onError before Dispose means no onClosed is raised.
             onConsole?.Invoke("SOLNOTECSocketIO.Close()");
-            WebSocketClient a_ws;
-            SOLNOTECTimer loc_ti;
-            SOLNOTECTimer loc_to;
+            WebSocketClient oldSocket;
+            SOLNOTECTimer oldPingTimer;
+            SOLNOTECTimer oldHeartbeatTimer;
             lock (this.sync)
             {
-                a_ws = this.socket;
-                loc_ti = this.pingTimer;
-                loc_to = this.heartbeatTimer;
+                oldSocket = this.socket;
+                oldPingTimer = this.pingTimer;
+                oldHeartbeatTimer = this.heartbeatTimer;
                 this.socket = null;
                 this.pingTimer = null;
                 this.heartbeatTimer = null;
@@ -208,15 +208,15 @@ namespace SOLNOTEC.Support
                 this.closed = true;
                 this.acks.Clear();
             }
-            if (loc_ti != null) loc_ti.Dispose();
-            if (loc_to != null) loc_to.Dispose();
+            if (oldPingTimer != null) oldPingTimer.Dispose();
+            if (oldHeartbeatTimer != null) oldHeartbeatTimer.Dispose();
 
-            if (a_ws == null) return;
-            a_ws.onClosed = null;
-            a_ws.onError = null;
+            if (oldSocket == null) return;
+            oldSocket.onClosed = null;
+            oldSocket.onError = null;
             try
             {
-                a_ws.Dispose();
+                oldSocket.Dispose();
             }
             catch (Exception e)
             {
@@ -275,7 +275,7 @@ namespace SOLNOTEC.Support
                     {
                         // Null arguments are written as JSON null explicitly; other values go
                         // through JToken.FromObject.
-                        payload.Add(arg == null ? (JToken)new JValue((object)null) : JToken.FromObject(arg));
+                        payload.Add(arg == null ? new JValue((object)null) : JToken.FromObject(arg));
                     }
                 }
                 // Example: nsp "events", name "set", ack id 0 and argument 5 give the text
@@ -340,27 +340,27 @@ namespace SOLNOTEC.Support
         /// </summary>
         private void ResetPingTimeout(WebSocketClient ws)
         {
-            var loc_new = new SOLNOTECTimer((_o) =>
+            var timer = new SOLNOTECTimer((_o) =>
             {
                 onConsole?.Invoke("SOLNOTECSocketIO.pingTimeout()");
                 this.Shutdown(ws, "ping timeout");
             }, this.pingTimeout, false, false);
-            loc_new.onException = this.onException;
+            timer.onException = this.onException;
 
-            SOLNOTECTimer loc_dis;
+            SOLNOTECTimer toDispose;
             lock (this.sync)
             {
                 if (!object.ReferenceEquals(ws, this.socket) || this.closed)
                 {
-                    loc_dis = loc_new;
+                    toDispose = timer;
                 }
                 else
                 {
-                    loc_dis = this.pingTimer;
-                    this.pingTimer = loc_new;
+                    toDispose = this.pingTimer;
+                    this.pingTimer = timer;
                 }
             }
-            if (loc_dis != null) loc_dis.Dispose();
+            if (toDispose != null) toDispose.Dispose();
         }
 
         /// <summary>
@@ -370,28 +370,28 @@ namespace SOLNOTEC.Support
         private void StartHeartbeat(WebSocketClient ws, double seconds)
         {
             onConsole?.Invoke(string.Format("SOLNOTECSocketIO.startHeartbeat({0}s)", seconds));
-            var loc_new = new SOLNOTECTimer((_o) =>
+            var timer = new SOLNOTECTimer((_o) =>
             {
                 onConsole?.Invoke("SOLNOTECSocketIO.heartbeat()");
                 this.Send(ws, "2");
                 this.ResetPingTimeout(ws);
             }, seconds, true, false);
-            loc_new.onException = this.onException;
+            timer.onException = this.onException;
 
-            SOLNOTECTimer loc_dis;
+            SOLNOTECTimer toDispose;
             lock (this.sync)
             {
                 if (!object.ReferenceEquals(ws, this.socket) || this.closed)
                 {
-                    loc_dis = loc_new;
+                    toDispose = timer;
                 }
                 else
                 {
-                    loc_dis = this.heartbeatTimer;
-                    this.heartbeatTimer = loc_new;
+                    toDispose = this.heartbeatTimer;
+                    this.heartbeatTimer = timer;
                 }
             }
-            if (loc_dis != null) loc_dis.Dispose();
+            if (toDispose != null) toDispose.Dispose();
         }
 
         private void SendKeepAlive(WebSocketClient ws)
@@ -425,12 +425,12 @@ namespace SOLNOTEC.Support
         private void OnSocketError(WebSocketClient ws, string error)
         {
             onConsole?.Invoke("SOLNOTECSocketIO.teardown: refused " + error);
-            bool loc_did;
+            bool wasOpened;
             lock (this.sync)
             {
-                loc_did = this.opened;
+                wasOpened = this.opened;
             }
-            if (!loc_did)
+            if (!wasOpened)
             {
                 Shutdown(ws, "refused " + error);
             }
@@ -474,23 +474,23 @@ namespace SOLNOTEC.Support
         private void Teardown(WebSocketClient ws, string reason)
         {
             onConsole?.Invoke("SOLNOTECSocketIO.teardown(" + reason);
-            SOLNOTECTimer loc_ti;
-            SOLNOTECTimer loc_to;
+            SOLNOTECTimer oldPingTimer;
+            SOLNOTECTimer oldHeartbeatTimer;
 
             lock (sync)
             {
                 if (!object.ReferenceEquals(ws, socket) || closed) return;
                 closed = true;
                 ready = false;
-                loc_ti = this.pingTimer;
-                loc_to = this.heartbeatTimer;
+                oldPingTimer = this.pingTimer;
+                oldHeartbeatTimer = this.heartbeatTimer;
                 this.pingTimer = null;
                 this.heartbeatTimer = null;
                 acks.Clear();
             }
 
-            if (loc_ti != null) loc_ti.Dispose();
-            if (loc_to != null) loc_to.Dispose();
+            if (oldPingTimer != null) oldPingTimer.Dispose();
+            if (oldHeartbeatTimer != null) oldHeartbeatTimer.Dispose();
             try
             {
                 if (onClosed != null) onClosed(reason);
@@ -514,29 +514,29 @@ namespace SOLNOTEC.Support
 
                 // The first character is the transport type: 0 handshake, 1 close, 2 ping, 3 pong,
                 // 4 packet; any other leading character is ignored.
-                var loc_c = message[0];
-                switch (loc_c)
+                var type = message[0];
+                switch (type)
                 {
                     case '0':
-                        var loc_handshake = JObject.Parse(message.Substring(1));
+                        var handshake = JObject.Parse(message.Substring(1));
                         // A missing pingInterval or pingTimeout defaults to 25000 or 20000 ms.
-                        var loc_pi = ((long?)loc_handshake["pingInterval"]).GetValueOrDefault(25000L);
-                        var loc_pt = ((long?)loc_handshake["pingTimeout"]).GetValueOrDefault(20000L);
-                        this.pingTimeout = (loc_pi + loc_pt) / 1000.0;
+                        var pingIntervalMs = ((long?)handshake["pingInterval"]).GetValueOrDefault(25000L);
+                        var pingTimeoutMs = ((long?)handshake["pingTimeout"]).GetValueOrDefault(20000L);
+                        this.pingTimeout = (pingIntervalMs + pingTimeoutMs) / 1000.0;
                         this.onConsole?.Invoke(string.Format("SOLNOTECSocketIO handshake: pingInterval={0}s ", this.pingTimeout));
 
                         if (this.protocol == 3)
                         {
                             // The client pings every pingInterval seconds, at least 1; e.g. 25000
                             // ms gives 25 s.
-                            StartHeartbeat(ws, Math.Max(1.0, loc_pi / 1000.0));
+                            StartHeartbeat(ws, Math.Max(1.0, pingIntervalMs / 1000.0));
                         }
                         else
                         {
                             // Protocol 4 replies with '40' plus {"token":...} when a token was
                             // given, otherwise with a bare '40'.
-                            var loc_auth = this.authToken.Length > 0 ? new JObject { ["token"] = this.authToken }.ToString(Formatting.None) : string.Empty;
-                            this.Send(ws, "40" + loc_auth);
+                            var auth = this.authToken.Length > 0 ? new JObject { ["token"] = this.authToken }.ToString(Formatting.None) : string.Empty;
+                            this.Send(ws, "40" + auth);
                         }
                         this.ResetPingTimeout(ws);
                         break;
@@ -560,7 +560,7 @@ namespace SOLNOTEC.Support
             {
                 // Parse failures, including bad handshake JSON, are reported here and never thrown
                 // back to the socket.
-                this.onException?.Invoke("oa", e);
+                this.onException?.Invoke("OnTransportMessage", e);
             }
         }
 
@@ -569,35 +569,35 @@ namespace SOLNOTEC.Support
         {
             // packet is the text after the transport '4'; its first character is the packet type.
             if (packet.Length == 0) return;
-            var loc_c = packet[0];
-            var loc_p = packet.Substring(1);
+            var type = packet[0];
+            var body = packet.Substring(1);
 
-            var loc_nsp = "/";
+            var nsp = "/";
             // Example: "2/events,3["x"]" gives type 2, namespace "/events", ack id 3 and JSON
             // ["x"]. A namespace with no comma takes the rest of the text and leaves no payload.
-            if (loc_p.StartsWith("/"))
+            if (body.StartsWith("/"))
             {
-                var loc_comma = loc_p.IndexOf(',');
-                loc_nsp = loc_comma < 0 ? loc_p : loc_p.Substring(0, loc_comma);
-                loc_p = loc_comma < 0 ? string.Empty : loc_p.Substring(loc_comma + 1);
+                var comma = body.IndexOf(',');
+                nsp = comma < 0 ? body : body.Substring(0, comma);
+                body = comma < 0 ? string.Empty : body.Substring(comma + 1);
             }
 
-            var loc_i = 0;
-            while (loc_i < loc_p.Length && char.IsDigit(loc_p[loc_i])) loc_i++;
+            var digits = 0;
+            while (digits < body.Length && char.IsDigit(body[digits])) digits++;
             // At most nine digits are read as the ack id, so it always fits in an int; with no
             // digits, or ten or more, the id is -1.
-            var loc_ack = (loc_i > 0 && loc_i < 10) ? int.Parse(loc_p.Substring(0, loc_i)) : -1;
-            var loc_json = loc_p.Substring(loc_i);
+            var ackId = (digits > 0 && digits < 10) ? int.Parse(body.Substring(0, digits)) : -1;
+            var json = body.Substring(digits);
 
-            switch (loc_c)
+            switch (type)
             {
                 case '0':
                     // CONNECT on a named namespace reports onJoined; on "/" it sets ready, which
                     // Emit and Join wait for.
-                    if (loc_nsp != "/")
+                    if (nsp != "/")
                     {
-                        this.onConsole?.Invoke("SOLNOTECSocketIO namespace connected: " + loc_nsp);
-                        try { if (this.onJoined != null) this.onJoined(loc_nsp); }
+                        this.onConsole?.Invoke("SOLNOTECSocketIO namespace connected: " + nsp);
+                        try { if (this.onJoined != null) this.onJoined(nsp); }
                         catch (Exception e) { this.onException?.Invoke("onJoined", e); }
                     }
                     else
@@ -616,74 +616,74 @@ namespace SOLNOTEC.Support
                 case '1':
                     // A disconnect of any namespace, including a named one, shuts down the whole
                     // link.
-                    Shutdown(ws, loc_nsp == "/" ? "server disconnect" : ("server disconnected namespace " + loc_nsp));
+                    Shutdown(ws, nsp == "/" ? "server disconnect" : ("server disconnected namespace " + nsp));
                     break;
 
                 case '2':
                     // Payloads that are not arrays, and empty arrays, are ignored.
-                    if (!loc_json.StartsWith("[")) break;
-                    var loc_parts = JArray.Parse(loc_json);
-                    if (loc_parts.Count == 0) break;
+                    if (!json.StartsWith("[")) break;
+                    var parts = JArray.Parse(json);
+                    if (parts.Count == 0) break;
                     // A non-string event name is passed as its compact JSON text, e.g. 7 becomes
                     // "7". The name is removed, so handlers get only the arguments.
-                    var loc_name = loc_parts[0].Type == JTokenType.String ? (string)loc_parts[0] : loc_parts[0].ToString(Formatting.None);
-                    loc_parts.RemoveAt(0);
+                    var eventName = parts[0].Type == JTokenType.String ? (string)parts[0] : parts[0].ToString(Formatting.None);
+                    parts.RemoveAt(0);
                     try
                     {
-                        if (loc_nsp == "/")
+                        if (nsp == "/")
                         {
-                            if (this.onEvent != null) this.onEvent(loc_name, loc_parts);
+                            if (this.onEvent != null) this.onEvent(eventName, parts);
                         }
                         else
                         {
-                            if (this.onNamespaceEvent != null) this.onNamespaceEvent(loc_nsp, loc_name, loc_parts);
+                            if (this.onNamespaceEvent != null) this.onNamespaceEvent(nsp, eventName, parts);
                         }
                     }
                     catch (Exception e)
                     {
-                        this.onException?.Invoke("event handler " + loc_nsp + ":" + loc_name, e);
+                        this.onException?.Invoke("event handler " + nsp + ":" + eventName, e);
                     }
                     break;
 
                 case '3':
-                    Action<JArray> loc_fn;
+                    Action<JArray> callback;
                     lock (sync)
                     {
                         // An unknown id, including -1 when no id was sent, is ignored. The entry
                         // is removed so each ack fires once.
-                        if (!this.acks.TryGetValue(loc_ack, out loc_fn)) break;
-                        this.acks.Remove(loc_ack);
+                        if (!this.acks.TryGetValue(ackId, out callback)) break;
+                        this.acks.Remove(ackId);
                     }
                     // A body that is not an array gives the callback an empty array.
-                    var loc_args = loc_json.StartsWith("[") ? JArray.Parse(loc_json) : new JArray();
+                    var args = json.StartsWith("[") ? JArray.Parse(json) : new JArray();
                     try
                     {
-                        loc_fn(loc_args);
+                        callback(args);
                     }
                     catch (Exception e)
                     {
-                        this.onException?.Invoke(string.Format("ack {0}", loc_ack), e);
+                        this.onException?.Invoke(string.Format("ack {0}", ackId), e);
                     }
                     break;
 
                 case '4':
-                    var loc_refused = loc_json;
+                    var refusal = json;
                     try
                     {
-                        var loc_payload = JToken.Parse(loc_json);
+                        var payload = JToken.Parse(json);
                         // The refusal text is the object's message field, or a plain JSON string,
                         // or else the raw text; invalid JSON also keeps the raw text.
-                        loc_refused = loc_payload.Type == JTokenType.Object ? ((string)loc_payload["message"] ?? loc_json) : loc_payload.Type == JTokenType.String ? (string)loc_payload : loc_json;
+                        refusal = payload.Type == JTokenType.Object ? ((string)payload["message"] ?? json) : payload.Type == JTokenType.String ? (string)payload : json;
                     }
                     catch
                     {
                     }
-                    this.onConsole?.Invoke("SOLNOTECSocketIO namespace connect refused: " + loc_nsp + " - " + loc_refused);
-                    try { if (this.onRefused != null) this.onRefused(loc_refused); }
+                    this.onConsole?.Invoke("SOLNOTECSocketIO namespace connect refused: " + nsp + " - " + refusal);
+                    try { if (this.onRefused != null) this.onRefused(refusal); }
                     catch (Exception e) { this.onException?.Invoke("onRefused", e); }
 
                     // Refusal of any namespace also ends the link, after onRefused.
-                    this.Shutdown(ws, "namespace refused: " + loc_refused);
+                    this.Shutdown(ws, "namespace refused: " + refusal);
                     break;
             }
         }

@@ -92,9 +92,9 @@ namespace SOLNOTEC.Support
             // tabs around the colon and a trailing \r. The name is escaped, so characters such as
             // '-' or '.' match literally. Example: a line "ST: ssdp:all" yields "ssdp:all". The
             // reply is parsed again on every access.
-            var loc_m = Regex.Match(this.Reply, @"(?mi)^[ \t]*" + Regex.Escape(name) + @"[ \t]*:[ \t]*(.*?)[ \t]*\r?$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
-            if (!loc_m.Success) return string.Empty;
-            return loc_m.Groups[1].Value.Trim();
+            var match = Regex.Match(this.Reply, @"(?mi)^[ \t]*" + Regex.Escape(name) + @"[ \t]*:[ \t]*(.*?)[ \t]*\r?$", RegexOptions.IgnoreCase | RegexOptions.Multiline);
+            if (!match.Success) return string.Empty;
+            return match.Groups[1].Value.Trim();
         }
     }
 
@@ -121,7 +121,7 @@ namespace SOLNOTEC.Support
         {
             this.onConsole?.Invoke(string.Format("SOLNOTECSsdp.Search(st: {0}, seconds: {1})", st, seconds));
 
-            var loc_devices = new List<SOLNOTECSsdpDevice>();
+            var devices = new List<SOLNOTECSsdpDevice>();
 
             try
             {
@@ -129,42 +129,42 @@ namespace SOLNOTEC.Support
 
                 // The local port is drawn from 49152 to 64999, because the upper bound of
                 // Random.Next is exclusive.
-                var loc_send = new Random().Next(49152, 65000);
-                var loc_msg = string.Format(
+                var localPort = new Random().Next(49152, 65000);
+                var request = string.Format(
                     "M-SEARCH * HTTP/1.1\r\nHOST: {0}:{1}\r\nMAN: \"ssdp:discover\"\r\nMX: 1\r\nST: {2}\r\n\r\n",
                     group, port, st);
 
                 // The multicast group always comes first. Entries that do not parse as IP
                 // addresses are dropped silently, and valid ones get port 1900.
                 var destinations = new List<IPEndPoint> { new IPEndPoint(IPAddress.Parse(group), port) };
-                foreach (var ep in addresses ?? new string[0])
+                foreach (var entry in addresses ?? new string[0])
                 {
-                    IPAddress a;
-                    if (IPAddress.TryParse((ep ?? string.Empty).Trim(), out a)) destinations.Add(new IPEndPoint(a, port));
+                    IPAddress ip;
+                    if (IPAddress.TryParse((entry ?? string.Empty).Trim(), out ip)) destinations.Add(new IPEndPoint(ip, port));
                 }
 
-                using (var loc_r = new SOLNOTECUdp(group, loc_send, false, false, true, true))
+                using (var udp = new SOLNOTECUdp(group, localPort, false, false, true, true))
                 {
-                    loc_r.traceRx = false;
-                    loc_r.onConsole = m => this.onConsole?.Invoke(m);
-                    loc_r.onException = (m, e) => this.onException?.Invoke(m, e);
-                    loc_r.onDataString = (ip, reply) =>
+                    udp.traceRx = false;
+                    udp.onConsole = m => this.onConsole?.Invoke(m);
+                    udp.onException = (m, e) => this.onException?.Invoke(m, e);
+                    udp.onDataString = (sender, reply) =>
                     {
                         // Every reply becomes a device with no deduplication, so a device that
                         // answers both rounds appears twice. A null sender gives an empty address.
-                        var device = new SOLNOTECSsdpDevice(ip == null ? string.Empty : ip.Address.ToString(), reply);
+                        var device = new SOLNOTECSsdpDevice(sender == null ? string.Empty : sender.Address.ToString(), reply);
                         // The list is locked here and at return because replies are added by the
                         // receiver's callback, not by this method's own flow.
-                        lock (loc_devices) loc_devices.Add(device);
+                        lock (devices) devices.Add(device);
                         if (this.onFound != null) this.onFound(device);
                     };
 
-                    loc_r.Start();
+                    udp.Start();
 
                     // Two rounds, 500 ms apart, so every destination receives the request twice.
-                    foreach (var dest in destinations) loc_r.Send(loc_msg, dest);
+                    foreach (var dest in destinations) udp.Send(request, dest);
                     Thread.Sleep(500);
-                    foreach (var dest in destinations) loc_r.Send(loc_msg, dest);
+                    foreach (var dest in destinations) udp.Send(request, dest);
 
                     // Waits max(1, seconds) seconds: 0 or -2 wait 1 s, and the default 3 waits 3
                     // s. The using block then disposes the receiver.
@@ -177,9 +177,9 @@ namespace SOLNOTEC.Support
                 this.onException?.Invoke("Search", e);
             }
 
-            this.onConsole?.Invoke(string.Format("SOLNOTECSsdp.Search() {0} device(s)", loc_devices.Count));
+            this.onConsole?.Invoke(string.Format("SOLNOTECSsdp.Search() {0} device(s)", devices.Count));
 
-            lock (loc_devices) return new List<SOLNOTECSsdpDevice>(loc_devices);
+            lock (devices) return new List<SOLNOTECSsdpDevice>(devices);
         }
 
         /// <summary>
