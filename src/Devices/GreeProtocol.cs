@@ -34,14 +34,14 @@ namespace SOLNOTEC.Devices
 		/// The client id the app's envelopes carry (cid, as pack writes it); a reply names it in
 		/// its envelope's tcid.
 		/// </summary>
-		public const string mac = "app";
+		public const string cClientId = "app";
 
 		/// <summary>
 		/// A fixed 12-byte nonce and additional authenticated data shared by every V2 message;
 		/// encrypt and decrypt must use the same pair, or GCM authentication fails.
 		/// </summary>
 		private static readonly byte[] cUdpGcmIv = new byte[] { 0x54, 0x40, 0x78, 0x44, 0x49, 0x67, 0x5A, 0x51, 0x6C, 0x5E, 0x63, 0x13 };
-		private static readonly byte[] cUdpGcmAdd = Encoding.ASCII.GetBytes("qualcomm-test");
+		private static readonly byte[] cUdpGcmAad = Encoding.ASCII.GetBytes("qualcomm-test");
 
 		/// <summary>
 		/// The generic key of V1 units (AES-128 ECB over a literal 16-character ASCII key).
@@ -94,7 +94,7 @@ namespace SOLNOTEC.Devices
 		public static string pack(string mac, JObject inner, string key, GreeCipher cipher, int i = 0)
 		{
 			JObject p = new JObject();
-			p["cid"] = "app";
+			p["cid"] = cClientId;
 			p["i"] = i;
 			p["t"] = "pack";
 			p["uid"] = 0;
@@ -267,7 +267,7 @@ namespace SOLNOTEC.Devices
 			if (cipher == GreeCipher.V1)
 				return Convert.ToBase64String(applyCipher(bytes, plainBytes, true));
 
-			byte[] combined = SOLNOTECAesGcm.encrypt(bytes, cUdpGcmIv, plainBytes, cUdpGcmAdd);
+			byte[] combined = SOLNOTECAesGcm.encrypt(bytes, cUdpGcmIv, plainBytes, cUdpGcmAad);
 			// The GCM result is read as ciphertext followed by a 16-byte tag and split there: pack
 			// gets everything but the last 16 bytes, tag gets those 16, each base64'd separately.
 			int n = combined.Length - 16;
@@ -304,7 +304,7 @@ namespace SOLNOTEC.Devices
 				byte[] combined = new byte[body.Length + tagBytes.Length];
 				Buffer.BlockCopy(body, 0, combined, 0, body.Length);
 				Buffer.BlockCopy(tagBytes, 0, combined, body.Length, tagBytes.Length);
-				byte[] plain = SOLNOTECAesGcm.decrypt(bytes, cUdpGcmIv, combined, cUdpGcmAdd);
+				byte[] plain = SOLNOTECAesGcm.decrypt(bytes, cUdpGcmIv, combined, cUdpGcmAad);
 				return plain == null ? null : Encoding.UTF8.GetString(plain);
 			} catch {
 				return null;

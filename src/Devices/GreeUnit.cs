@@ -32,7 +32,7 @@ namespace SOLNOTEC.Devices
 		/// </summary>
 		private SOLNOTECGree mSSPlus;
 		private string mParentMac;
-		private int mMode;
+		private int mMisses;
 		private readonly object mLock = new object();
 		/// <summary>
 		/// Builds up every status column ever received: later replies overwrite, nothing is
@@ -42,7 +42,7 @@ namespace SOLNOTEC.Devices
 		/// <summary>
 		/// Offset applied to turboTemperature readings: -1 until decided, then 0 or 40.
 		/// </summary>
-		private int mTurboTemperature = -1;
+		private int mTemperatureOffset = -1;
 
 		/// <summary>
 		/// Constructor.
@@ -133,14 +133,14 @@ namespace SOLNOTEC.Devices
 			get { return intField("Lig", 0) == 1; }
 		}
 
-		internal int GetMode()
+		internal int GetMisses()
 		{
-			return mMode;
+			return mMisses;
 		}
 
-		internal void SetMode(int value)
+		internal void SetMisses(int value)
 		{
-			mMode = value;
+			mMisses = value;
 		}
 
 		public override string ToString()
@@ -231,7 +231,7 @@ namespace SOLNOTEC.Devices
 		internal bool ApplyStatus(Dictionary<string, int> values)
 		{
 			onConsole?.Invoke("GreeUnit.applyStatus: " + ID + " [" + string.Join(", ", values.Select(kv => kv.Key + "=" + kv.Value)));
-			bool spec;
+			bool changed;
 			lock (mLock) {
 				// The state is captured as text before merging, so the return value reflects a
 				// change in any field that ToString shows.
@@ -242,9 +242,9 @@ namespace SOLNOTEC.Devices
 
 					// A missing Mod defaults to 1, which is Cool; an out-of-range Mod leaves
 					// acMode as it was.
-					int mdx = intField("Mod", 1);
+					int modeIndex = intField("Mod", 1);
 					isOn = intField("Pow", 0) == 1;
-					if (mdx >= 0 && mdx < cACModes.Length) acMode = cACModes[mdx];
+					if (modeIndex >= 0 && modeIndex < cACModes.Length) acMode = cACModes[modeIndex];
 
 					currentMode = isOn ? acMode : "Off";
 
@@ -253,28 +253,28 @@ namespace SOLNOTEC.Devices
 						// On a Fahrenheit unit with SetTem 22, TemRec 1 and TemUn 1,
 						// fahrenheit(22, 1) gives 72; with TemUn 0 the Celsius 22 is converted and
 						// also rounds to 72.
-						double target = setTemperature(intField("SetTem", 0), intField("TemRec", 0), intField("TemUn", 0));
+						double target = setpointFromStatus(intField("SetTem", 0), intField("TemRec", 0), intField("TemUn", 0));
 						heat.value = target;
 						cool.value = target;
 						auto.value = target;
 					}
 
-					int tt;
-					if (mStatus.TryGetValue("turboTemperature", out tt)) {
-						double? t = turboTemperature(tt);
-						if (t.HasValue) {
+					int reading;
+					if (mStatus.TryGetValue("turboTemperature", out reading)) {
+						double? room = turboTemperature(reading);
+						if (room.HasValue) {
 							// The sensor value is Celsius, so 25 shows as 77 on a Fahrenheit unit.
-							currentTemp = isCentigrade ? t.Value : Math.Round(t.Value * 9 / 5d + 32);
+							currentTemp = isCentigrade ? room.Value : Math.Round(room.Value * 9 / 5d + 32);
 							hasCurrentTemp = true;
 						}
 					}
 
-					int wsd = intField("WdSpd", 0);
-					if (wsd >= 0 && wsd < cFanModes.Length) currentFanMode = cFanModes[wsd];
+					int fanIndex = intField("WdSpd", 0);
+					if (fanIndex >= 0 && fanIndex < cFanModes.Length) currentFanMode = cFanModes[fanIndex];
 
-					int wsi = intField("WiseEye", 0);
+					int swingIndex = intField("WiseEye", 0);
 					// An index outside the list shows Swing rather than keeping the old value.
-					currentSwing = wsi >= 0 && wsi < cSwingModes.Length ? cSwingModes[wsi] : cSwingModes[1];
+					currentSwing = swingIndex >= 0 && swingIndex < cSwingModes.Length ? cSwingModes[swingIndex] : cSwingModes[1];
 
 					// The mutually exclusive special modes -> currentSmart
 					currentSmart = intField("Blo", 0) == 1 ? cTurbo :
@@ -282,21 +282,21 @@ namespace SOLNOTEC.Devices
 						intField("SvSt", 0) == 1 ? cSleep :
 						intField("StHt", 0) == 1 ? cFrost : cNormal;
 
-					SetMode(0);
+					SetMisses(0);
 					isAvailable = true;
 				} catch (Exception ex) {
 					onException?.Invoke("GreeUnit.applyStatus " + ID + " error", ex);
 				}
 				// Both snapshots are taken inside the lock, so another merge cannot slip in
 				// between them.
-				spec = !string.Equals(before, ToString(), StringComparison.Ordinal);
+				changed = !string.Equals(before, ToString(), StringComparison.Ordinal);
 			}
-			return spec;
+			return changed;
 		}
 
-		private double setTemperature(int setTem, int temRec, int temUn)
+		private double setpointFromStatus(int setTem, int temRec, int temUn)
 		{
-			onConsole?.Invoke(string.Format("GreeUnit.setTemperature: {0} setTem={1} temRec={2} temUn={3}", ID, setTem, temRec, temUn));
+			onConsole?.Invoke(string.Format("GreeUnit.setpointFromStatus: {0} setTem={1} temRec={2} temUn={3}", ID, setTem, temRec, temUn));
 			// In Celsius the column is used as is; in Fahrenheit, TemUn 1 means SetTem and TemRec
 			// together encode an exact Fahrenheit value, and otherwise SetTem is plain Celsius and
 			// gets converted.
@@ -322,10 +322,10 @@ namespace SOLNOTEC.Devices
 			// fixes it at 0 until a reading above 50 arrives; while the offset is undecided,
 			// readings under 40 use 0 and the rest use 40, so 65 gives 25, 30 gives 30 and 45
 			// gives 5.
-			if (reading > 50) mTurboTemperature = 40;
-			else if (mTurboTemperature < 0 && reading < 20) mTurboTemperature = 0;
+			if (reading > 50) mTemperatureOffset = 40;
+			else if (mTemperatureOffset < 0 && reading < 20) mTemperatureOffset = 0;
 
-			int offset = mTurboTemperature >= 0 ? mTurboTemperature : reading < 40 ? 0 : 40;
+			int offset = mTemperatureOffset >= 0 ? mTemperatureOffset : reading < 40 ? 0 : 40;
 			return reading - offset;
 		}
 
@@ -489,18 +489,18 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke(string.Format("GreeUnit.setTemperature: {0} {1}", ID, temp));
 			// The value is clamped to the current limits and rounded, so 90 on a Fahrenheit unit
 			// becomes 86; all three setpoints take the same value.
-			int setTem = (int)Math.Round(Math.Max(cool.min, Math.Min(cool.max, temp)));
-			heat.value = setTem;
-			cool.value = setTem;
-			auto.value = setTem;
+			int setpoint = (int)Math.Round(Math.Max(cool.min, Math.Min(cool.max, temp)));
+			heat.value = setpoint;
+			cool.value = setpoint;
+			auto.value = setpoint;
 
 			if (isCentigrade) {
 				// Celsius goes out as TemUn 0 with TemRec 0; Fahrenheit goes out as TemUn 1 plus
 				// toGree's pair, so 86 °F sends SetTem 30 and TemRec 0.
-				mSSPlus.SendCommand(this, new string[] { "TemUn", "SetTem", "TemRec" }, new int[] { 0, setTem, 0 });
+				mSSPlus.SendCommand(this, new string[] { "TemUn", "SetTem", "TemRec" }, new int[] { 0, setpoint, 0 });
 			} else {
 				int s, r;
-				toGree(setTem, out s, out r);
+				toGree(setpoint, out s, out r);
 				mSSPlus.SendCommand(this, new string[] { "TemUn", "SetTem", "TemRec" }, new int[] { 1, s, r });
 			}
 		}

@@ -138,7 +138,7 @@ namespace SOLNOTEC.Devices
             }
         }
 
-        int udpPort = 7000;
+        int udpPort = GreeProtocol.cPort;
         /// <summary>
         /// The panel display light, pushed to each unit as it is added and after every successful poll, so an
         /// override is re-applied rather than left to drift. Null leaves the unit's setting alone.
@@ -159,7 +159,7 @@ namespace SOLNOTEC.Devices
         bool? light;
 
         /// <summary>
-        /// Guards parents, every parent's units2 list and bindAttempts; it is held only for
+        /// Guards parents, every parent's units list and bindAttempts; it is held only for
         /// in-memory work and never across a network round trip.
         /// </summary>
         readonly object sync = new object();
@@ -200,7 +200,7 @@ namespace SOLNOTEC.Devices
                 {
                     // Returns a new list built under the lock, so the caller can enumerate it
                     // while discovery adds units.
-                    return parents.Values.SelectMany(p => p.units2).ToList();
+                    return parents.Values.SelectMany(p => p.units).ToList();
                 }
             }
         }
@@ -215,7 +215,7 @@ namespace SOLNOTEC.Devices
             {
                 // Units added later get onConsole when addUnits creates them, so only existing
                 // ones need updating here.
-                foreach (GreeUnit u in parents.Values.SelectMany(p => p.units2))
+                foreach (GreeUnit u in parents.Values.SelectMany(p => p.units))
                 {
                     u.onConsole = console;
                 }
@@ -257,7 +257,7 @@ namespace SOLNOTEC.Devices
                         // Existing units keep their parents and are given the new scale directly;
                         // clearing the attempt counts affects only gateways not yet linked.
                         bindAttempts.Clear();
-                        foreach (GreeUnit u in parents.Values.SelectMany(p => p.units2))
+                        foreach (GreeUnit u in parents.Values.SelectMany(p => p.units))
                         {
                             u.SetCentigrade(celsius);
                         }
@@ -401,7 +401,7 @@ namespace SOLNOTEC.Devices
                 {
                     // For example, a parent whose scan reported 4 sub units but which has only 3
                     // listed is listed again; subUnitCount keeps the value from its first scan.
-                    if (parent.subUnitCount > 0 && parent.units2.Count < parent.subUnitCount)
+                    if (parent.subUnitCount > 0 && parent.units.Count < parent.subUnitCount)
                     {
                         addUnits(parent, listDevices(parent));
                     }
@@ -490,7 +490,7 @@ namespace SOLNOTEC.Devices
                 // a unit already ported is never ported again.
                 foreach (string id in ids)
                 {
-                    if (entry.units2.Any(u => u.ID == id))
+                    if (entry.units.Any(u => u.ID == id))
                     {
                         continue;
                     }
@@ -499,12 +499,12 @@ namespace SOLNOTEC.Devices
                     // the first unit of a gateway whose unnamed mac ends in 3abc is named "GREE
                     // 3ABC Unit 1", while a gateway without sub units uses the gateway name alone.
                     string name = entry.subUnitCount > 0
-                        ? string.Format("{0} Unit {1}", parentName(entry), entry.units2.Count + 1) : parentName(entry);
+                        ? string.Format("{0} Unit {1}", parentName(entry), entry.units.Count + 1) : parentName(entry);
                     GreeUnit unit = new GreeUnit(this, id, entry.mac, name, entry.productCode, entry.productVersion, isCentigrade);
                     unit.onConsole = onConsole;
                     unit.onException = onException;
                     unit.Address = entry.endpoint.Address.ToString();
-                    entry.units2.Add(unit);
+                    entry.units.Add(unit);
                     list.Add(unit);
                 }
             }
@@ -718,7 +718,7 @@ namespace SOLNOTEC.Devices
             {
                 // The pairs are copied under sync so the network reads below run without holding
                 // it.
-                list = parents.Values.SelectMany(a => a.units2.Select(u => new KeyValuePair<DeviceEntry, GreeUnit>(a, u))).ToList();
+                list = parents.Values.SelectMany(a => a.units.Select(u => new KeyValuePair<DeviceEntry, GreeUnit>(a, u))).ToList();
             }
 
             bool fail = false;
@@ -786,12 +786,12 @@ namespace SOLNOTEC.Devices
                 return true;
             }
 
-            // The count kept through GetMode and SetMode grows by one per missed read. With
+            // The count kept through GetMisses and SetMisses grows by one per missed read. With
             // cMisses at 2, the first miss changes nothing visible, and the second marks the unit
             // unavailable and fires onUpdate once; later misses fire nothing more while the unit
             // stays unavailable.
-            int misses = unit.GetMode() + 1;
-            unit.SetMode(misses);
+            int misses = unit.GetMisses() + 1;
+            unit.SetMisses(misses);
             if (misses >= cMisses && unit.isAvailable)
             {
                 unit.isAvailable = false;
@@ -944,9 +944,9 @@ namespace SOLNOTEC.Devices
                         {
                             JObject reply = GreeProtocol.read(s, key, cipher);
                             // Only a reply that decrypts with the given key and cipher, and whose
-                            // tcid equals GreeProtocol.mac, is accepted; anything else is ignored
+                            // tcid equals GreeProtocol.cClientId, is accepted; anything else is ignored
                             // and the wait continues until cReplyMs.
-                            if (reply != null && GreeProtocol.text(reply["tcid"]) == GreeProtocol.mac)
+                            if (reply != null && GreeProtocol.text(reply["tcid"]) == GreeProtocol.cClientId)
                             {
                                 result = reply;
                                 received.Set();
@@ -1025,7 +1025,7 @@ namespace SOLNOTEC.Devices
             /// Only grows: addUnits adds units and none are ever removed, even after they become
             /// unavailable.
             /// </summary>
-            public readonly List<GreeUnit> units2 = new List<GreeUnit>();
+            public readonly List<GreeUnit> units = new List<GreeUnit>();
 
             public override string ToString()
             {
