@@ -13,6 +13,6 @@ internal interface IWebSocketClient : IDisposable
     void Send(byte[] data, int count, CancellationToken token);
     void SendChunk(byte[] data, int count, CancellationToken token);
     bool Receive(MemoryStream buffer, CancellationToken token, out string message);
-    void Close2(int code);
+    void Close(int code);
     void Disconnect();
 }

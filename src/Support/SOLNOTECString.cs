@@ -35,39 +35,39 @@ namespace SOLNOTEC.Support
         {
             if (input == null) return null;
 
-            var loc_b = new StringBuilder(input.Length);
-            for (var loc_i = 0; loc_i < input.Length; loc_i++)
+            var result = new StringBuilder(input.Length);
+            for (var i = 0; i < input.Length; i++)
             {
                 // A backslash that is not followed by 'x' is copied unchanged.
-                if (input[loc_i] == '\\' && loc_i + 1 < input.Length && input[loc_i + 1] == 'x')
+                if (input[i] == '\\' && i + 1 < input.Length && input[i + 1] == 'x')
                 {
                     // Two more characters are needed; e.g. a trailing "\x4" returns null.
-                    if (loc_i + 3 >= input.Length) return null;
-                    var loc_hi = hexval(input[loc_i + 2]);
-                    var loc_lo = hexval(input[loc_i + 3]);
-                    if (loc_hi < 0 || loc_lo < 0) return null;
-                    // Example: "\x41" gives 4 << 4 | 1 = 65, appended as 'A'. loc_i then skips the
+                    if (i + 3 >= input.Length) return null;
+                    var hi = hexval(input[i + 2]);
+                    var lo = hexval(input[i + 3]);
+                    if (hi < 0 || lo < 0) return null;
+                    // Example: "\x41" gives 4 << 4 | 1 = 65, appended as 'A'. i then skips the
                     // three characters consumed, and each escape yields one character from 0 to
                     // 255.
-                    loc_b.Append((char)((loc_hi << 4) | loc_lo));
-                    loc_i += 3;
+                    result.Append((char)((hi << 4) | lo));
+                    i += 3;
                 }
                 else
                 {
-                    loc_b.Append(input[loc_i]);
+                    result.Append(input[i]);
                 }
             }
-            return loc_b.ToString();
+            return result.ToString();
         }
 
         /// <summary>
         /// Returns the value 0-15 of one hex digit of either case, or -1 for any other character.
         /// </summary>
-        static int hexval(char loc_c)
+        static int hexval(char c)
         {
-            if (loc_c >= '0' && loc_c <= '9') return loc_c - '0';
-            if (loc_c >= 'a' && loc_c <= 'f') return loc_c - 'a' + 10;
-            if (loc_c >= 'A' && loc_c <= 'F') return loc_c - 'A' + 10;
+            if (c >= '0' && c <= '9') return c - '0';
+            if (c >= 'a' && c <= 'f') return c - 'a' + 10;
+            if (c >= 'A' && c <= 'F') return c - 'A' + 10;
             return -1;
         }
 
@@ -81,36 +81,36 @@ namespace SOLNOTEC.Support
         {
             if (input == null) return null;
 
-            var loc_events = new List<int>();
+            var events = new List<int>();
             // TrimStart drops every leading '?'.
-            var loc_parts = input.TrimStart('?').Split(',');
-            foreach (var loc_part in loc_parts)
+            var parts = input.TrimStart('?').Split(',');
+            foreach (var part in parts)
             {
-                if (string.IsNullOrWhiteSpace(loc_part)) continue;
-                var loc_ends = loc_part.Split('-');
+                if (string.IsNullOrWhiteSpace(part)) continue;
+                var ends = part.Split('-');
                 // '-' always splits, so negative numbers cannot be written and no entry yields
                 // one; "1-2-3" has three parts and is skipped.
-                if (loc_ends.Length > 2) continue;
+                if (ends.Length > 2) continue;
 
-                short loc_low;
+                short low;
                 // Values must fit in a short, so "40000" is skipped. The loop counter is an int,
                 // so a high end of 32767 does not wrap.
-                if (!short.TryParse(loc_ends[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out loc_low)) continue;
+                if (!short.TryParse(ends[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out low)) continue;
 
-                short loc_high;
-                if (loc_ends.Length == 1)
+                short high;
+                if (ends.Length == 1)
                 {
-                    loc_high = loc_low;
+                    high = low;
                 }
-                else if (!short.TryParse(loc_ends[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out loc_high))
+                else if (!short.TryParse(ends[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out high))
                 {
                     continue;
                 }
 
                 // A reversed range such as "5-3" adds nothing. Duplicates are kept in input order.
-                for (int loc_event = loc_low; loc_event <= loc_high; loc_event++) loc_events.Add(loc_event);
+                for (int number = low; number <= high; number++) events.Add(number);
             }
-            return loc_events;
+            return events;
         }
 
         /// <summary>
@@ -121,26 +121,26 @@ namespace SOLNOTEC.Support
         {
             if (input == null) return null;
 
-            var loc_events = new List<int>();
-            var loc_seen = new HashSet<int>();
-            var loc_parts = input.TrimStart('?').Split(',');
-            foreach (var loc_part in loc_parts)
+            var events = new List<int>();
+            var seen = new HashSet<int>();
+            var parts = input.TrimStart('?').Split(',');
+            foreach (var part in parts)
             {
-                if (string.IsNullOrWhiteSpace(loc_part)) continue;
-                var loc_ends = loc_part.Split('-');
-                if (loc_ends.Length > 2) continue;
+                if (string.IsNullOrWhiteSpace(part)) continue;
+                var ends = part.Split('-');
+                if (ends.Length > 2) continue;
 
-                int loc_from;
+                int from;
                 // Unlike the overload above, ends are parsed as int; min and max decide the usable
                 // span.
-                if (!int.TryParse(loc_ends[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out loc_from)) continue;
+                if (!int.TryParse(ends[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out from)) continue;
 
-                int loc_to;
-                if (loc_ends.Length == 1)
+                int to;
+                if (ends.Length == 1)
                 {
-                    loc_to = loc_from;
+                    to = from;
                 }
-                else if (!int.TryParse(loc_ends[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out loc_to))
+                else if (!int.TryParse(ends[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out to))
                 {
                     continue;
                 }
@@ -148,14 +148,14 @@ namespace SOLNOTEC.Support
                 // The range is clipped to min..max, and the loop stops once most numbers are held.
                 // The long counter keeps max = int.MaxValue from overflowing. Example:
                 // "?1-10,5,40" with min 3, max 30 and most 5 gives 3,4,5,6,7.
-                for (long loc_event = Math.Max(loc_from, min); loc_event <= Math.Min(loc_to, max) && loc_events.Count < most; loc_event++)
+                for (long number = Math.Max(from, min); number <= Math.Min(to, max) && events.Count < most; number++)
                 {
                     // Only the first occurrence of a number is kept, so a repeated 5 adds nothing
                     // and the order stays as first seen.
-                    if (loc_seen.Add((int)loc_event)) loc_events.Add((int)loc_event);
+                    if (seen.Add((int)number)) events.Add((int)number);
                 }
             }
-            return loc_events;
+            return events;
         }
     }
 }

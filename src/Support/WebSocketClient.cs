@@ -150,7 +150,7 @@ namespace SOLNOTEC.Support
         /// <summary>
         /// Sends a close frame with code, without waiting for the reply.
         /// </summary>
-        public void Close2(int code)
+        public void Close(int code)
         {
             var state = this.socket?.State;
             if (state != WebSocketState.Open && state != WebSocketState.CloseReceived) return;
@@ -176,7 +176,7 @@ namespace SOLNOTEC.Support
             onConsole?.Invoke("WebSocketClient.Dispose() " + this.address);
             try
             {
-                this.Close2((int)WebSocketCloseStatus.NormalClosure);
+                this.Close((int)WebSocketCloseStatus.NormalClosure);
             }
             catch (Exception e)
             {
