@@ -1,5 +1,5 @@
 /*
- * Debug switch (job 9) and control-system version (job 10). They use User/ under the working folder and
+ * Debug switch and control-system version. They use User/ under the working folder and
  * the console's environment variable, so they share the WorkingFolder collection with FillInsTests.
  */
 using System;

@@ -1,5 +1,5 @@
 /*
- * Jobs 4 and 5: an mDNS browse against the mDNS device stand-in and an SSDP search against the SSDP one,
+ * An mDNS browse against the mDNS device stand-in and an SSDP search against the SSDP one,
  * then the rules of the mDNS reader on hand-made datagrams (answered to the asker, or sent to the group)
  * while a browse runs, and the address list of a search. Run inside the private namespace (tests/run),
  * where only loopback exists.

@@ -1,5 +1,5 @@
 /*
- * Settings from User/<assembly>[-paired].json (job 11).
+ * Settings from User/<assembly>[-paired].json.
  */
 using System.IO;
 using SOLNOTEC.Support;

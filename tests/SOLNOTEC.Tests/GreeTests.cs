@@ -1,5 +1,5 @@
 /*
- * The Gree engine against the Gree stand-in on 127.0.0.1 (jobs 1-3), and the rules they rest on:
+ * The Gree engine against the Gree stand-in on 127.0.0.1, and the rules they rest on:
  * the V1/V2 datagrams, Fahrenheit setpoints, the room temperature offset, missed polls and the
  * addresses Link is given. The engine's scan is pointed at the stand-in through its own port setting
  * and addresses.
@@ -43,7 +43,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void Job1_LinkFindsBindsAndListsUnitsAloneAndBehindAGateway()
+        public void LinkFindsBindsAndListsUnitsAloneAndBehindAGateway()
         {
             List<string> log = new List<string>();
             using (GreeDevice device = new GreeDevice(0, new[] { cAlone, cGateway }))
@@ -77,7 +77,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void Job2_PollReadsModeSetpointFanSwingSpecialAndRoomTemperature()
+        public void PollReadsModeSetpointFanSwingSpecialAndRoomTemperature()
         {
             List<string> log = new List<string>();
             using (GreeDevice device = new GreeDevice(0, new[] { cGateway }))
@@ -102,7 +102,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void Job3_CommandsReachTheUnitInFahrenheitOrCelsiusAndTheEchoIsApplied()
+        public void CommandsReachTheUnitInFahrenheitOrCelsiusAndTheEchoIsApplied()
         {
             List<string> log = new List<string>();
             using (GreeDevice device = new GreeDevice(0, new[] { cAlone, cGateway }))

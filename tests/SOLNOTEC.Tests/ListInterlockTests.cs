@@ -1,5 +1,5 @@
 /*
- * Job 15: the interlocking mode list keeps one of the device's modes selected.
+ * The interlocking mode list keeps one of the device's modes selected.
  */
 using SOLNOTEC.BaseClass;
 using SOLNOTEC.SDK.Device;

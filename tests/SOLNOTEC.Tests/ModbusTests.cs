@@ -1,5 +1,5 @@
 /*
- * Job 6: SOLNOTECModbus over SOLNOTECTcp against the Modbus device stand-in, or against a listener of
+ * SOLNOTECModbus over SOLNOTECTcp against the Modbus device stand-in, or against a listener of
  * the test's own where the device must stay silent or split its reply; then the decode helpers.
  */
 using System;

@@ -1,5 +1,5 @@
 /*
- * One-consumer work queue (job 13), and the poller that shares its ambient rule.
+ * One-consumer work queue, and the poller that shares its ambient rule.
  */
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 /*
- * Job 14: the sensor device page run by its owner as Crestron Home runs it (the test does the
+ * The sensor device page run by its owner as Crestron Home runs it (the test does the
  * host's part: takes the attribute set, applies values, licenses through the owner).
  */
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 /*
- * Job 7: SOLNOTECSocketIO against the real socket.io server in stubs/socketio (node server.js), which
+ * SOLNOTECSocketIO against the real socket.io server in stubs/socketio (node server.js), which
  * these tests start once on a free port with the token "secret".
  */
 using System;

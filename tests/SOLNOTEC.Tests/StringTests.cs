@@ -1,5 +1,5 @@
 /*
- * Setting text parsers (job 12): time span, \xNN escapes, event lists.
+ * Setting text parsers: time span, \xNN escapes, event lists.
  */
 using System;
 using SOLNOTEC.Support;

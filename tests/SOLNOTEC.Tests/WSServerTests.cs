@@ -1,5 +1,5 @@
 /*
- * Job 8: CPLLCWSServer over a transport the test owns. A TcpListener does the host's part (accepted,
+ * CPLLCWSServer over a transport the test owns. A TcpListener does the host's part (accepted,
  * received, closed, and writing what the server hands out); ClientWebSocket is the client. The
  * application side echoes text as "echo:" + text and binary reversed.
  */
