@@ -92,14 +92,14 @@ namespace SOLNOTEC.License
 			}
 		}
 
-		private static Match match(string b)
+		private static Match match(string reply)
 		{
 			onConsole?.Invoke("SOLNOTECHomeVersion.match");
 			Match result = Match.Empty;
 			// Both capitalisations are tried in order; the label must be followed by whitespace
 			// and three dot-separated numbers, as in "Version: 4.9.0".
 			foreach (string label in new string[] { "version:", "Version:" }) {
-				result = Regex.Match(b ?? string.Empty, Regex.Escape(label) + @"\s+((\d+)\.(\d+)\.\d+)");
+				result = Regex.Match(reply ?? string.Empty, Regex.Escape(label) + @"\s+((\d+)\.(\d+)\.\d+)");
 				if (result.Success) break;
 			}
 			return result;

@@ -21,12 +21,12 @@ namespace SOLNOTEC.Support
     {
         private readonly Dictionary<string, string> fillIn = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-        public FillIns(Assembly sender, string paired = "")
+        public FillIns(Assembly assembly, string paired = "")
         {
             string path = String.Empty;
             try
             {
-                string assemblyName = sender.GetName().Name;
+                string assemblyName = assembly.GetName().Name;
                 string pairing = String.IsNullOrEmpty(paired) ? String.Empty : "-" + paired;
                 // An assembly named MyDriver with paired set to A reads User/MyDriver-A.json;
                 // without paired it reads User/MyDriver.json.

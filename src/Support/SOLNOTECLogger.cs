@@ -9,7 +9,7 @@ namespace SOLNOTEC.Support
 {
     public class SOLNOTECLogger
     {
-        private const string path = "User/SOLNOTEC/debug.log";
+        private const string logPath = "User/SOLNOTEC/debug.log";
 
         /// <summary>
         /// Receives each logged entry while the logger is started.
@@ -25,7 +25,7 @@ namespace SOLNOTEC.Support
         /// </summary>
         public void Start()
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            Directory.CreateDirectory(Path.GetDirectoryName(logPath));
             mStarted = true;
         }
 
@@ -39,7 +39,7 @@ namespace SOLNOTEC.Support
             if (!mStarted)
                 return;
             lock (mLock)
-                File.AppendAllText(path, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + message + Environment.NewLine);
+                File.AppendAllText(logPath, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + message + Environment.NewLine);
             displayMessage?.Invoke(message);
         }
     }
